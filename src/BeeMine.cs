@@ -898,6 +898,7 @@ namespace LorsaLio
                     // Requests naming a mine of another variant are dropped.
                     if (custom != null && custom.Variant == Variant)
                     {
+                        custom.TpTarget = sender;
                         Activate(custom);
                     }
                 }

@@ -21,7 +21,7 @@ namespace LorsaLio
         /// Lines starting with '#', ';' or '=' are skipped; the lazy key group and the surrounding
         /// whitespace let "Key = Value" and "Key=Value" give the same trimmed key.
         /// </summary>
-        private static readonly Regex Entries = new Regex(@"(?m)^([^#;=\r\n][^=\r\n]*?)\s*=\s*([^\r\n]*)", RegexOptions.Compiled);
+        private static readonly Regex Entries = new Regex(@"(?m)^([^#;=\r\n][^=\r\n]*?)\s*=[ \t]*([^\r\n]*)", RegexOptions.Compiled);
 
         internal static string Arrange(string template, string saved, bool retainExtraSettings = true)
         {

@@ -240,8 +240,8 @@ namespace LorsaLio
                     line.SetPosition(i, point + Vector3.up * (i * 5) + new Vector3(i == 0 ? 0f : (float)random.NextDouble() * 3f - 1.5f, 0f, i == 0 ? 0f : (float)random.NextDouble() * 3f - 1.5f));
                 }
                 Thunder(point);
-                Burst(point, 4f);
                 Kill(player, CauseOfDeath.Electrocution, Vector3.down * 4f);
+                Burst(point, 4f);
                 yield return new WaitForSecondsRealtime(0.25f);
             }
             finally

@@ -106,7 +106,7 @@ namespace LorsaLio.Behaviours
             // The clone made by the previous variant is destroyed after ApplyVariant swaps in a
             // new one, so Item copies do not pile up.
             if (previousItem != null && previousItem != variantItem) Destroy(previousItem);
-            SetScrapValue(0);
+            if (variant != 7) SetScrapValue(0);
         }
         internal bool AbductionTriggered;
         internal bool ChompTriggered, LeviathanTriggered, AmbushTriggered, UntargetedExplosion, TpTriggered, RareRolled, AnvilTriggered, BloomTriggered, Tp2Triggered;
