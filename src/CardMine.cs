@@ -37,8 +37,7 @@ namespace LorsaLio
             internal readonly Material[] Materials = new Material[4];
             internal bool Shown, Hidden, Escaping, BurnPlayed, ZiroPlayed;
             internal int Looked = -1, Chosen = -1, Face;
-            internal bool Feint;
-            internal double RevealAt, BurnAt, ZiroAt;
+            internal double BurnAt, ZiroAt;
             // Host only.
             internal int[] Deck;
             internal double ShownAt, RewardAt, PunishAt, EndAt;
@@ -273,10 +272,10 @@ namespace LorsaLio
             finally { writer.Dispose(); }
         }
 
-        private static void Reveal(Offer o, int index, int face, bool feint, double revealAt, double burnAt, double ziroAt)
+        private static void Reveal(Offer o, int index, int face, bool feint, double burnAt, double ziroAt)
         {
             if (o.Chosen >= 0 || index < 0 || index > 3) return;
-            o.Chosen = index; o.Face = face; o.Feint = feint; o.RevealAt = revealAt; o.BurnAt = burnAt; o.ZiroAt = ziroAt;
+            o.Chosen = index; o.Face = face; o.BurnAt = burnAt; o.ZiroAt = ziroAt;
             for (int i = 0; i < 4; i++) if (i != index) o.Cards[i].SetActive(false);
             CardAudio.Play("confirm", o.Point);
             if (face != Ziro || feint) CardAudio.Play("correct", o.Point);
@@ -363,11 +362,11 @@ namespace LorsaLio
             double ziroAt = feint ? burnAt + Mathf.Clamp(CardAudio.Length("burn", 1f), 0.5f, 2f) : burnAt;
             if (face == Ziro) { o.PunishAt = ziroAt + 1.2d; o.EndAt = o.PunishAt + 0.5d; }
             else { o.RewardAt = reveal + 0.6d; o.EndAt = reveal + 2.5d; }
-            Reveal(o, index, face, feint, reveal, burnAt, ziroAt);
+            Reveal(o, index, face, feint, burnAt, ziroAt);
             Broadcast(2, (ref FastBufferWriter w) =>
             {
                 w.WriteValueSafe(o.MineId); w.WriteValueSafe(index); w.WriteValueSafe(face); w.WriteValueSafe(feint);
-                w.WriteValueSafe(reveal); w.WriteValueSafe(burnAt); w.WriteValueSafe(ziroAt);
+                w.WriteValueSafe(burnAt); w.WriteValueSafe(ziroAt);
             });
             Plugin.Log.LogInfo($"[Cards] Player={o.PlayerId} chose card {index}: {Faces[face]}{(feint ? " (false Rysu)" : "")}.");
         }
@@ -526,8 +525,8 @@ namespace LorsaLio
                 case 2:
                 {
                     reader.ReadValueSafe(out ulong mine); reader.ReadValueSafe(out int index); reader.ReadValueSafe(out int face); reader.ReadValueSafe(out bool feint);
-                    reader.ReadValueSafe(out double reveal); reader.ReadValueSafe(out double burnAt); reader.ReadValueSafe(out double ziroAt);
-                    if (offers.TryGetValue(mine, out Offer o)) Reveal(o, index, face, feint, reveal, burnAt, ziroAt);
+                    reader.ReadValueSafe(out double burnAt); reader.ReadValueSafe(out double ziroAt);
+                    if (offers.TryGetValue(mine, out Offer o)) Reveal(o, index, face, feint, burnAt, ziroAt);
                     break;
                 }
                 case 3:

@@ -1,4 +1,5 @@
 // Stand-in for the game's items: Item data, GrabbableObject (held, dropped, falling to the ground), PhysicsProp, StunGrenadeItem, scan nodes.
+using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -50,12 +51,14 @@ public partial class GrabbableObject : NetworkBehaviour
             FallToGround();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Update()
     {
         if (isHeld || isHeldByEnemy || parentObject != null || reachedFloorTarget) return;
         FallWithCurve();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void LateUpdate()
     {
         if (parentObject != null)

@@ -11,7 +11,7 @@ namespace UnityEngine
     // Copy rules: a script's fields are copied as the engine serialises them (public or [SerializeField], not
     // [NonSerialized] or readonly); engine types (namespaces UnityEngine*, Unity.*, TMPro) have all their fields
     // copied. References to objects inside the original point at their copies; arrays and List<> are copied;
-    // [Serializable] classes of scripts are copied deeply; engine types' dictionaries are copied, their other references shared.
+    // [Serializable] classes of scripts are copied deeply; engine types' dictionaries and hash sets are copied, their other references shared.
     internal static class Cloner
     {
         static readonly HashSet<Type> s_coreBases = new HashSet<Type>
@@ -20,7 +20,7 @@ namespace UnityEngine
             typeof(Transform), typeof(GameObject), typeof(ScriptableObject),
         };
 
-        internal static Object Clone(Object original, Transform parent, bool worldSpace, Vector3? position, Quaternion? rotation)
+        internal static Object Clone(Object original, Transform parent, Vector3? position, Quaternion? rotation)
         {
             if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
             var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
@@ -33,8 +33,8 @@ namespace UnityEngine
                 copy.name = original.name + "(Clone)";
                 if (copy is ScriptableObject)
                 {
-                    Lifecycle.Send(copy, "Awake", null, false);
-                    Lifecycle.Send(copy, "OnEnable", null, false);
+                    Lifecycle.Call(copy, "Awake");
+                    Lifecycle.Call(copy, "OnEnable");
                 }
                 return copy;
             }
@@ -44,7 +44,7 @@ namespace UnityEngine
             root.name = srcRoot.name + "(Clone)";
             foreach (var (src, dst) in pairs) CopyFields(src, dst, map);
 
-            Transform rt = root.transform, st = srcRoot.transform;
+            Transform rt = root.transform;
             if (parent != null)
             {
                 rt.m_parent = parent;
@@ -54,11 +54,6 @@ namespace UnityEngine
             {
                 rt.position = position.Value;
                 rt.rotation = rotation ?? Quaternion.identity;
-            }
-            else if (parent != null && worldSpace)
-            {
-                rt.position = st.position;
-                rt.rotation = st.rotation;
             }
             Lifecycle.Refresh(root);
             return map[original];
@@ -153,6 +148,11 @@ namespace UnityEngine
             }
             if (shareOthers)
             {
+                if (vt.IsGenericType && vt.GetGenericTypeDefinition() == typeof(HashSet<>))
+                {
+                    result = Activator.CreateInstance(vt, value);
+                    return true;
+                }
                 if (!vt.IsGenericType || vt.GetGenericTypeDefinition() != typeof(Dictionary<,>)) return true;
                 var dict = (IDictionary)Activator.CreateInstance(vt);
                 foreach (DictionaryEntry entry in (IDictionary)value)

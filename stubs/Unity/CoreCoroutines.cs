@@ -87,22 +87,6 @@ namespace UnityEngine
         internal bool m_isDone;
         public virtual bool isDone => m_isDone;
         public virtual float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
-        public event Action<AsyncOperation> completed
-        {
-            add { if (isDone) value(this); else m_completed += value; }
-            remove { m_completed -= value; }
-        }
-        Action<AsyncOperation> m_completed;
-        // Marks the operation done and raises completed (for the operation's owner).
-        protected internal void Complete()
-        {
-            m_isDone = true;
-            Action<AsyncOperation> c = m_completed;
-            m_completed = null;
-            c?.Invoke(this);
-        }
     }
 
     internal static class Scheduler

@@ -43,7 +43,6 @@ namespace UnityEngine
             while (s_fixedClock + Time.fixedDeltaTime <= Time.s_time + 1e-6)
             {
                 s_fixedClock += Time.fixedDeltaTime;
-                Time.s_fixedTime = s_fixedClock;
                 Time.s_inFixed = true;
                 Broadcast("FixedUpdate");
                 StepTriggers();
@@ -122,7 +121,7 @@ namespace UnityEngine
 
     public static partial class Time
     {
-        internal static double s_time, s_unscaledTime, s_realtime, s_fixedTime;
+        internal static double s_time, s_unscaledTime, s_realtime;
         internal static bool s_inFixed;
         static float s_deltaTime, s_unscaledDeltaTime;
 
@@ -130,25 +129,20 @@ namespace UnityEngine
         {
             frameCount++;
             s_unscaledDeltaTime = dt;
-            s_deltaTime = dt * timeScale;
+            s_deltaTime = dt;
             s_time += s_deltaTime;
             s_unscaledTime += dt;
             s_realtime += dt;
         }
 
         public static float time => (float)s_time;
-        public static double timeAsDouble => s_time;
         public static float deltaTime => s_inFixed ? fixedDeltaTime : s_deltaTime;
         public static float unscaledTime => (float)s_unscaledTime;
         public static float unscaledDeltaTime => s_unscaledDeltaTime;
         public static float realtimeSinceStartup => (float)s_realtime;
         public static double realtimeSinceStartupAsDouble => s_realtime;
-        public static float fixedTime => (float)s_fixedTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        public static float timeSinceLevelLoad => (float)s_time;
-        public static float smoothDeltaTime => s_deltaTime;
     }
 
     public static partial class Debug
@@ -161,19 +155,13 @@ namespace UnityEngine
         public static void LogError(object message, Object context) => Write("Error", message);
         public static void LogException(Exception exception) => Write("Exception", exception);
         public static void LogException(Exception exception, Object context) => Write("Exception", exception);
-        public static void LogFormat(string format, params object[] args) => Write("Log", string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => Write("Warning", string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => Write("Error", string.Format(format, args));
-        public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0f) { }
-        public static bool isDebugBuild => true;
 
-        static void Write(string level, object message) => Console.WriteLine($"[Unity {level}] {message}");
-    }
-
-    public static partial class Application
-    {
-        public static bool isPlaying => true;
+        static void Write(string level, object message)
+        {
+            // The loader forwards Unity's log to its own, as the "Unity Log" source.
+            Console.WriteLine($"[Unity {level}] {message}");
+            BepInEx.Logging.LogHistory.Add($"[{level}:Unity Log] {message}");
+        }
     }
 
     // Messages found by reflection on public/private instance methods, inherited ones too (cached per type).

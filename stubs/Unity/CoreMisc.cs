@@ -22,15 +22,6 @@ namespace UnityEngine
         public int order { get; }
     }
 
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed partial class RequireComponent : Attribute
-    {
-        public Type m_Type0, m_Type1, m_Type2;
-        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) { m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) : this(requiredComponent, requiredComponent2) { m_Type2 = requiredComponent3; }
-    }
-
     public partial class Animator : Behaviour
     {
         readonly Dictionary<string, bool> m_bools = new Dictionary<string, bool>();
@@ -45,11 +36,6 @@ namespace UnityEngine.SceneManagement
     public partial struct Scene
     {
         public string name => "SampleScene";
-        public bool IsValid() => true;
-        public bool isLoaded => true;
-        public int buildIndex => 0;
-        public GameObject[] GetRootGameObjects() =>
-            Object.s_live.OfType<GameObject>().Where(g => !g.m_destroyed && !g.IsAsset && g.transform.parent == null).ToArray();
     }
 
     public static partial class SceneManager
@@ -61,25 +47,4 @@ namespace UnityEngine.SceneManagement
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
-
-    [Serializable]
-    public partial class UnityEvent
-    {
-        [NonSerialized] readonly List<UnityAction> m_listeners = new List<UnityAction>();
-        public void AddListener(UnityAction call) => m_listeners.Add(call);
-        public void RemoveListener(UnityAction call) => m_listeners.Remove(call);
-        public void RemoveAllListeners() => m_listeners.Clear();
-        public void Invoke() { foreach (UnityAction a in m_listeners.ToArray()) a(); }
-    }
-
-    [Serializable]
-    public partial class UnityEvent<T0>
-    {
-        [NonSerialized] readonly List<UnityAction<T0>> m_listeners = new List<UnityAction<T0>>();
-        public void AddListener(UnityAction<T0> call) => m_listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => m_listeners.Remove(call);
-        public void RemoveAllListeners() => m_listeners.Clear();
-        public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in m_listeners.ToArray()) a(arg0); }
-    }
 }
