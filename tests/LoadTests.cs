@@ -19,12 +19,13 @@ public class LoadTests
         Assert.Equal("LandMine", item.itemName);
         Assert.Contains(NetworkPrefabs.Registered, prefab => prefab == Plugin.customMinePrefab);
         Assert.Contains(Items.ShopItems, shop => shop.Item == item && shop.Price == 135);
-        foreach (string patched in new[] { "Start" })
-            Assert.Contains("galrorex.landmines", Harmony.GetPatchInfo(AccessTools.Method(typeof(Landmine), patched)).Owners);
-        foreach (System.Type type in typeof(Plugin).Assembly.GetTypes().Where(t => t.Namespace == "LorsaLio.Patches"))
-            Assert.True(Harmony.GetAllPatchedMethods().Any(m => Harmony.GetPatchInfo(m).Owners.Contains("galrorex.landmines")
-                && (Harmony.GetPatchInfo(m).Prefixes.Concat(Harmony.GetPatchInfo(m).Postfixes).Concat(Harmony.GetPatchInfo(m).Transpilers)
-                    .Any(p => p.PatchMethod.DeclaringType == type))) || type.GetCustomAttributes(typeof(HarmonyPatch), true).Length == 0, type.Name);
+        var applied = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
+            .SelectMany(info => info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Concat(info.Finalizers))
+            .Where(patch => patch.owner == "galrorex.landmines").Select(patch => patch.PatchMethod.DeclaringType).ToHashSet();
+        System.Type[] patchClasses = typeof(Plugin).Assembly.GetTypes().Where(t => t.GetCustomAttributes(typeof(HarmonyPatch), false).Length > 0
+            || t.GetMethods(AccessTools.all).Any(m => m.GetCustomAttributes(typeof(HarmonyPatch), false).Length > 0 && m.GetCustomAttributes(typeof(HarmonyReversePatch), false).Length == 0)).ToArray();
+        Assert.Equal(10, patchClasses.Length);
+        Assert.All(patchClasses, patchClass => Assert.Contains(patchClass, applied));
         Assert.NotNull(ThrowRunner.Instance);
         string saved = File.ReadAllText(Game.Plugin.Config.ConfigFilePath);
         string template = File.ReadAllText(Path.Combine(ResourcePack.Directory, "config", "galrorex.landmines.stable.cfg"));
