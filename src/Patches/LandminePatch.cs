@@ -122,6 +122,10 @@ namespace LorsaLio.Patches
                 : variant > 0 && variant < MineVariants.Multipliers.Length ? MineVariants.Multipliers[variant] : 1f;
             if (__instance.mineAudio != null && __instance.mineDetonate != null)
                 __instance.mineAudio.PlayOneShot(__instance.mineDetonate);
+            if (__instance.mineFarAudio != null && __instance.mineDetonateFar != null)
+                __instance.mineFarAudio.PlayOneShot(__instance.mineDetonateFar);
+            // The stock particles, scaled by CustomMine.ApplyExplosionFx, are the blast's visual.
+            if (__instance.explosionParticle != null) __instance.explosionParticle.Play();
             MineDiagnostics.Explosion(__instance.transform.position + Vector3.up, true, 5.7f * scale, 6f * scale,
                 Mathf.RoundToInt(50 * scale), 0f, null, false, mine.QuietDiagnostics);
             mine.Cleanup();
