@@ -43,6 +43,9 @@ internal static class Game
         bool save = config.SaveOnConfigSet;
         config.SaveOnConfigSet = false;
         foreach (ConfigEntryBase entry in Entries(config)) entry.BoxedValue = entry.DefaultValue;
+        // These chances are rolled on an unseeded System.Random; a test that wants one sets it to 100.
+        Plugin.FollowChance.Value = Plugin.MisfirePercent.Value = Plugin.PickupEvasionChance.Value = 0f;
+        Plugin.RareChance.Value = Plugin.ScreamerChance.Value = Plugin.TpPumaChance.Value = 0f;
         config.SaveOnConfigSet = save;
         new GameObject("NetworkManager").AddComponent<NetworkManager>().StartHost();
         GameObject round = new GameObject("Round");

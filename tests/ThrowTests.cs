@@ -213,7 +213,8 @@ public class ThrowTests
             Engine.Step(2);
             Mouse.current.backButton.Press(false);
         }
-        Game.Until(() => (mine.Mine.FlightPosition - chest).magnitude < press, 2f);
+        // The 0.02 s window must hold a physics step: every sixth frame has none (1/60 s frames, 0.02 s steps).
+        Game.Until(() => (mine.Mine.FlightPosition - chest).magnitude < press && Time.frameCount % 6 != 5, 2f);
         Mouse.current.backButton.Press(true);
         Game.Seconds(0.2f);
         Mouse.current.backButton.Press(false);

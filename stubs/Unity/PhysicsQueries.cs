@@ -27,10 +27,9 @@ namespace UnityEngine
                 if (Passes(c, layerMask, q) && c.TryGetShape(out Shape s)) yield return (c, s);
         }
 
-        // Non-trigger colliders a CharacterController meets (not its own, nor ignored layers or pairs).
+        // Non-trigger colliders a CharacterController meets (not its own).
         internal static Collider[] Solids(CharacterController self) =>
-            Object.FindObjectsOfType<Collider>().Where(c => c.IsLive && !c.isTrigger && !c.transform.IsChildOf(self.transform)
-                && !Ignored(self, c)).ToArray();
+            Object.FindObjectsOfType<Collider>().Where(c => c.IsLive && !c.isTrigger && !c.transform.IsChildOf(self.transform)).ToArray();
 
         // ---- sweeps ----
         static List<RaycastHit> Sweep(Vector3 a, Vector3 b, float radius, Vector3 direction, float maxDistance,
@@ -167,27 +166,6 @@ namespace UnityEngine
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Overlap(Shape.Capsule(start, end, radius), layerMask, queryTriggerInteraction).Count > 0;
 
-        // ---- ignored layers and pairs ----
-        static readonly HashSet<(int, int)> s_ignoredLayers = new HashSet<(int, int)>();
-        static readonly HashSet<Pair> s_ignoredPairs = new HashSet<Pair>();
-
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            var key = (Math.Min(layer1, layer2), Math.Max(layer1, layer2));
-            if (ignore) s_ignoredLayers.Add(key); else s_ignoredLayers.Remove(key);
-        }
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2) =>
-            s_ignoredLayers.Contains((Math.Min(layer1, layer2), Math.Max(layer1, layer2)));
-
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
-        {
-            if (ignore) s_ignoredPairs.Add(new Pair(collider1, collider2)); else s_ignoredPairs.Remove(new Pair(collider1, collider2));
-        }
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => s_ignoredPairs.Contains(new Pair(collider1, collider2));
-
-        static bool Ignored(Collider a, Collider b) =>
-            GetIgnoreLayerCollision(a.gameObject.layer, b.gameObject.layer) || s_ignoredPairs.Contains(new Pair(a, b));
-
         // ---- triggers ----
         // An unordered pair of colliders, by reference.
         readonly struct Pair : IEquatable<Pair>
@@ -226,7 +204,7 @@ namespace UnityEngine
                     if (ReferenceEquals(a.c.gameObject, b.c.gameObject) || a.rb != null && ReferenceEquals(a.rb, b.rb)) continue;
                     if (a.max.x < b.min.x || b.max.x < a.min.x || a.max.y < b.min.y || b.max.y < a.min.y ||
                         a.max.z < b.min.z || b.max.z < a.min.z) continue;
-                    if (Ignored(a.c, b.c) || !a.s.Overlaps(b.s)) continue;
+                    if (!a.s.Overlaps(b.s)) continue;
                     now.Add(new Pair(a.c, b.c));
                 }
             HashSet<Pair> before = s_touching;
