@@ -16,9 +16,6 @@ namespace UnityEngine.Rendering.HighDefinition
         public float lightDimmer = 1f;
         public float volumetricDimmer = 1f;
         public float fadeDistance = 10000f;
-        public float shadowDimmer = 1f;
-
-        public void SetIntensity(float intensity) => SetIntensity(intensity, lightUnit);
 
         public void SetIntensity(float intensity, LightUnit unit)
         {
@@ -33,12 +30,6 @@ namespace UnityEngine.Rendering.HighDefinition
             this.range = range;
             Light light = GetComponent<Light>();
             if (light != null) light.range = range;
-        }
-
-        public void SetColor(Color color)
-        {
-            Light light = GetComponent<Light>();
-            if (light != null) light.color = color;
         }
     }
 
@@ -69,12 +60,7 @@ namespace UnityEngine.Rendering.HighDefinition
     {
         public Material material;
         public Vector3 size = new Vector3(1f, 1f, 1f);
-        public Vector3 pivot = new Vector3(0f, 0f, 0.5f);
         public float fadeFactor = 1f;
         public float drawDistance = 1000f;
-        public float fadeScale = 0.9f;
-        public float startAngleFade = 180f, endAngleFade = 180f;
-        public Vector2 uvScale = new Vector2(1f, 1f);
-        public Vector2 uvBias;
     }
 }

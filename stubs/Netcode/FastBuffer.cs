@@ -42,10 +42,7 @@ namespace Unity.Netcode
             state = new State { Buffer = new byte[size], MaxCapacity = maxSize < size ? size : maxSize };
         }
 
-        public int Position => state.Position;
         public int Length => Math.Max(state.Position, state.Length);
-        public int Capacity => state.Buffer.Length;
-        public int MaxCapacity => state.MaxCapacity;
 
         public bool TryBeginWrite(int bytes)
         {
@@ -70,8 +67,6 @@ namespace Unity.Netcode
             T copy = value;
             Put(MemoryMarshal.AsBytes(MemoryMarshal.CreateReadOnlySpan(ref copy, 1)));
         }
-
-        public void WriteValue<T>(in T value) where T : unmanaged => WriteValueSafe(in value);
 
         /// <summary>A uint character count, then each character as two bytes (or one).</summary>
         public void WriteValueSafe(string s, bool oneByteChars = false)
@@ -119,9 +114,6 @@ namespace Unity.Netcode
             state = new State { Buffer = buffer.AsSpan(offset, count).ToArray() };
         }
 
-        public int Position => state.Position;
-        public int Length => state.Buffer.Length;
-
         public bool TryBeginRead(int bytes) => bytes >= 0 && state.Position + bytes <= state.Buffer.Length;
 
         private ReadOnlySpan<byte> Take(int bytes)
@@ -137,8 +129,6 @@ namespace Unity.Netcode
             value = MemoryMarshal.Read<T>(Take(Unsafe.SizeOf<T>()));
         }
 
-        public void ReadValue<T>(out T value) where T : unmanaged => ReadValueSafe(out value);
-
         public void ReadValueSafe(out string s, bool oneByteChars = false)
         {
             ReadValueSafe(out uint count);
@@ -151,10 +141,6 @@ namespace Unity.Netcode
             }
             s = text.ToString();
         }
-
-        public void ReadByte(out byte value) => value = Take(1)[0];
-
-        public byte[] ToArray() => (byte[])state.Buffer.Clone();
 
         public void Dispose() { }
     }

@@ -20,7 +20,6 @@ namespace Unity.Netcode
     {
         public NetworkTime(double time) { Time = time; }
         public double Time { get; }
-        public float TimeAsFloat => (float)Time;
     }
 
     public partial class NetworkManager : MonoBehaviour
@@ -39,7 +38,6 @@ namespace Unity.Netcode
         public ulong LocalClientId { get; private set; }
         public IReadOnlyList<ulong> ConnectedClientsIds => connectedClientsIds;
         public NetworkTime ServerTime => new NetworkTime(UnityEngine.Time.realtimeSinceStartupAsDouble);
-        public NetworkTime LocalTime => new NetworkTime(UnityEngine.Time.realtimeSinceStartupAsDouble);
         public CustomMessagingManager CustomMessagingManager { get; private set; }
         public NetworkSpawnManager SpawnManager { get; private set; }
 
@@ -92,13 +90,6 @@ namespace Unity.Netcode
             if (connectedClientsIds.Contains(clientId)) return;
             connectedClientsIds.Add(clientId);
             OnClientConnectedCallback?.Invoke(clientId);
-        }
-
-        /// <summary>The server drops a remote client.</summary>
-        public void DisconnectClient(ulong clientId)
-        {
-            if (clientId == ServerClientId || !connectedClientsIds.Remove(clientId)) return;
-            OnClientDisconnectCallback?.Invoke(clientId);
         }
     }
 

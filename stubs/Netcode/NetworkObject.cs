@@ -21,7 +21,6 @@ namespace Unity.Netcode
         }
 
         public bool IsOwner => NetworkManager.Singleton != null && OwnerClientId == NetworkManager.Singleton.LocalClientId;
-        public bool IsOwnedByServer => OwnerClientId == NetworkManager.ServerClientId;
 
         private List<NetworkBehaviour> Behaviours()
         {
@@ -57,15 +56,6 @@ namespace Unity.Netcode
             if (destroy) Destroy(gameObject);
         }
 
-        public void ChangeOwnership(ulong newOwnerClientId)
-        {
-            if (NetworkManager.Singleton == null || !NetworkManager.Singleton.IsServer) throw new InvalidOperationException("Only the server can change ownership");
-            if (!IsSpawned) throw new InvalidOperationException("Object is not spawned");
-            OwnerClientId = newOwnerClientId;
-        }
-
-        public void RemoveOwnership() => ChangeOwnership(NetworkManager.ServerClientId);
-
         private void OnDestroy()
         {
             if (IsSpawned) NetworkManager.Singleton.SpawnManager.SpawnedObjects.Remove(NetworkObjectId);
@@ -74,15 +64,11 @@ namespace Unity.Netcode
 
     public abstract partial class NetworkBehaviour : MonoBehaviour
     {
-        public NetworkManager NetworkManager => NetworkManager.Singleton;
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>(true);
         public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
-        public bool IsClient => NetworkManager.Singleton != null && NetworkManager.Singleton.IsClient;
-        public bool IsHost => NetworkManager.Singleton != null && NetworkManager.Singleton.IsHost;
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
         public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
-        public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;
 
         public virtual void OnNetworkSpawn() { }
         public virtual void OnNetworkDespawn() { }
@@ -100,9 +86,6 @@ namespace Unity.Netcode
             NetworkObjectId = networkObject.NetworkObjectId;
         }
 
-        public NetworkObjectReference(GameObject gameObject)
-            : this(gameObject != null ? gameObject.GetComponent<NetworkObject>() : throw new ArgumentNullException(nameof(gameObject))) { }
-
         public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
         {
             networkManager ??= NetworkManager.Singleton;
@@ -110,10 +93,5 @@ namespace Unity.Netcode
             if (networkManager == null || networkManager.SpawnManager == null) return false;
             return networkManager.SpawnManager.SpawnedObjects.TryGetValue(NetworkObjectId, out networkObject) && networkObject != null;
         }
-
-        public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new NetworkObjectReference(networkObject);
-        public static implicit operator NetworkObjectReference(GameObject gameObject) => new NetworkObjectReference(gameObject);
-        public static implicit operator NetworkObject(NetworkObjectReference reference) => reference.TryGet(out NetworkObject o) ? o : null;
-        public static implicit operator GameObject(NetworkObjectReference reference) => reference.TryGet(out NetworkObject o) ? o.gameObject : null;
     }
 }

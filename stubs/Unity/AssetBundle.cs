@@ -43,32 +43,12 @@ namespace UnityEngine
 
         public T LoadAsset<T>(string name) where T : Object => LoadAsset(name, typeof(T)) as T;
 
-        public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
-
         public Object LoadAsset(string name, Type type)
         {
             Build();
             if (!assetIds.TryGetValue(name, out string id)) return null;
             Object asset = built[id] as Object;
             return asset != null && type.IsInstanceOfType(asset) ? asset : null;
-        }
-
-        public Object[] LoadAllAssets()
-        {
-            Build();
-            return assetIds.Values.Select(id => built[id] as Object).Where(o => o != null).ToArray();
-        }
-
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (unloadAllLoadedObjects && built != null)
-            {
-                foreach (object o in built.Values)
-                    if (o is GameObject g ? g.transform.parent == null : !(o is Component)) Destroy((Object)o);
-            }
-            built = null;
-            assetIds = null;
-            lines = null;
         }
 
         private void Build()

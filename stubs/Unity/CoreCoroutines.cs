@@ -67,26 +67,11 @@ namespace UnityEngine
         public override void Reset() { m_waitUntil = -1f; }
     }
 
-    public sealed partial class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_predicate;
-        public WaitUntil(Func<bool> predicate) { m_predicate = predicate; }
-        public override bool keepWaiting => !m_predicate();
-    }
-
-    public sealed partial class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_predicate;
-        public WaitWhile(Func<bool> predicate) { m_predicate = predicate; }
-        public override bool keepWaiting => m_predicate();
-    }
-
     // Base of asynchronous operations (e.g. web requests): a coroutine that yields one waits while !isDone.
     public partial class AsyncOperation : YieldInstruction
     {
         internal bool m_isDone;
         public virtual bool isDone => m_isDone;
-        public virtual float progress => isDone ? 1f : 0f;
     }
 
     internal static class Scheduler
@@ -188,9 +173,6 @@ namespace UnityEngine
 
         internal static void CancelInvoke(MonoBehaviour owner, string method) =>
             s_invokes.RemoveAll(p => ReferenceEquals(p.Owner, owner) && (method == null || p.Method == method));
-
-        internal static bool IsInvoking(MonoBehaviour owner, string method) =>
-            s_invokes.Any(p => ReferenceEquals(p.Owner, owner) && (method == null || p.Method == method));
 
         internal static void RunInvokes()
         {

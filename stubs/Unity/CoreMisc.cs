@@ -9,7 +9,6 @@ namespace UnityEngine
     {
         // Live objects of the type, inactive ones and assets too.
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.AllOfType<T>(typeof(T));
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.AllOfType<Object>(type);
     }
 
     [AttributeUsage(AttributeTargets.Field)]
@@ -36,11 +35,6 @@ namespace UnityEngine.SceneManagement
     public partial struct Scene
     {
         public string name => "SampleScene";
-    }
-
-    public static partial class SceneManager
-    {
-        public static Scene GetActiveScene() => new Scene();
     }
 }
 

@@ -30,8 +30,6 @@ namespace UnityEngine.InputSystem
 
     public partial class InputDevice : InputControl
     {
-        public bool added => true;
-        public bool enabled => true;
     }
 
     public partial class Keyboard : InputDevice
@@ -51,72 +49,8 @@ namespace UnityEngine.InputSystem
 
         public KeyControl this[Key key] => keys.TryGetValue(key, out KeyControl control) ? control : throw new ArgumentOutOfRangeException(nameof(key));
 
-        public IReadOnlyCollection<KeyControl> allKeys => keys.Values;
-
-        public KeyControl spaceKey => this[Key.Space];
-        public KeyControl enterKey => this[Key.Enter];
-        public KeyControl tabKey => this[Key.Tab];
-        public KeyControl escapeKey => this[Key.Escape];
-        public KeyControl backspaceKey => this[Key.Backspace];
-        public KeyControl deleteKey => this[Key.Delete];
-        public KeyControl leftShiftKey => this[Key.LeftShift];
-        public KeyControl rightShiftKey => this[Key.RightShift];
-        public KeyControl leftCtrlKey => this[Key.LeftCtrl];
-        public KeyControl rightCtrlKey => this[Key.RightCtrl];
-        public KeyControl leftAltKey => this[Key.LeftAlt];
-        public KeyControl rightAltKey => this[Key.RightAlt];
-        public KeyControl upArrowKey => this[Key.UpArrow];
-        public KeyControl downArrowKey => this[Key.DownArrow];
-        public KeyControl leftArrowKey => this[Key.LeftArrow];
-        public KeyControl rightArrowKey => this[Key.RightArrow];
-        public KeyControl aKey => this[Key.A];
-        public KeyControl bKey => this[Key.B];
-        public KeyControl cKey => this[Key.C];
-        public KeyControl dKey => this[Key.D];
-        public KeyControl eKey => this[Key.E];
-        public KeyControl fKey => this[Key.F];
-        public KeyControl gKey => this[Key.G];
-        public KeyControl hKey => this[Key.H];
-        public KeyControl iKey => this[Key.I];
-        public KeyControl jKey => this[Key.J];
-        public KeyControl kKey => this[Key.K];
-        public KeyControl lKey => this[Key.L];
-        public KeyControl mKey => this[Key.M];
-        public KeyControl nKey => this[Key.N];
-        public KeyControl oKey => this[Key.O];
-        public KeyControl pKey => this[Key.P];
-        public KeyControl qKey => this[Key.Q];
-        public KeyControl rKey => this[Key.R];
-        public KeyControl sKey => this[Key.S];
-        public KeyControl tKey => this[Key.T];
-        public KeyControl uKey => this[Key.U];
-        public KeyControl vKey => this[Key.V];
-        public KeyControl wKey => this[Key.W];
-        public KeyControl xKey => this[Key.X];
-        public KeyControl yKey => this[Key.Y];
         public KeyControl zKey => this[Key.Z];
-        public KeyControl digit0Key => this[Key.Digit0];
-        public KeyControl digit1Key => this[Key.Digit1];
-        public KeyControl digit2Key => this[Key.Digit2];
-        public KeyControl digit3Key => this[Key.Digit3];
-        public KeyControl digit4Key => this[Key.Digit4];
-        public KeyControl digit5Key => this[Key.Digit5];
-        public KeyControl digit6Key => this[Key.Digit6];
-        public KeyControl digit7Key => this[Key.Digit7];
-        public KeyControl digit8Key => this[Key.Digit8];
-        public KeyControl digit9Key => this[Key.Digit9];
-        public KeyControl f1Key => this[Key.F1];
-        public KeyControl f2Key => this[Key.F2];
-        public KeyControl f3Key => this[Key.F3];
-        public KeyControl f4Key => this[Key.F4];
-        public KeyControl f5Key => this[Key.F5];
-        public KeyControl f6Key => this[Key.F6];
-        public KeyControl f7Key => this[Key.F7];
-        public KeyControl f8Key => this[Key.F8];
-        public KeyControl f9Key => this[Key.F9];
         public KeyControl f10Key => this[Key.F10];
-        public KeyControl f11Key => this[Key.F11];
-        public KeyControl f12Key => this[Key.F12];
     }
 
     public partial class Mouse : InputDevice
@@ -163,8 +97,6 @@ namespace UnityEngine.InputSystem
     {
         private readonly List<InputAction> list = new List<InputAction>();
 
-        public IReadOnlyList<InputAction> actions => list;
-
         /// <summary>The game's own action map ("Movement"), the actions the player binds.</summary>
         internal static InputActionAsset GameActions()
         {
@@ -190,9 +122,6 @@ namespace UnityEngine.InputSystem
             if (throwIfNotFound) throw new ArgumentException($"No action '{actionNameOrId}' in '{this.name}'", nameof(actionNameOrId));
             return null;
         }
-
-        public void Enable() { foreach (InputAction action in list) action.Enable(); }
-        public void Disable() { foreach (InputAction action in list) action.Disable(); }
     }
 
     /// <summary>An action driven by Press(bool down), with the same frame rules as a button.</summary>
@@ -203,7 +132,6 @@ namespace UnityEngine.InputSystem
         public string name { get; }
         internal string mapName;
         public bool enabled { get; private set; } = true;
-        public InputControl activeControl => state.isPressed ? state : null;
 
         public InputAction(string name = null)
         {
@@ -211,14 +139,8 @@ namespace UnityEngine.InputSystem
             state = new ButtonControl(name);
         }
 
-        public void Enable() => enabled = true;
-        public void Disable() => enabled = false;
-
         public bool IsPressed() => enabled && state.isPressed;
         public bool WasPressedThisFrame() => enabled && state.wasPressedThisFrame;
-        public bool WasReleasedThisFrame() => enabled && state.wasReleasedThisFrame;
-        public bool WasPerformedThisFrame() => WasPressedThisFrame();
-        public bool triggered => WasPressedThisFrame();
 
         public TValue ReadValue<TValue>() where TValue : struct
         {
@@ -249,7 +171,6 @@ namespace UnityEngine.InputSystem.Controls
         public bool isPressed => Frame >= changeFrame ? down : before;
         public bool wasPressedThisFrame => pressFrame == Frame;
         public bool wasReleasedThisFrame => releaseFrame == Frame;
-        public float ReadValue() => isPressed ? 1f : 0f;
 
         /// <summary>Stand-in only: presses (true) or releases (false) the button, seen from the next frame on.</summary>
         public void Press(bool down)

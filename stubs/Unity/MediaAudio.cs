@@ -7,8 +7,6 @@ namespace UnityEngine
 
     public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, IT = 10, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21, XMA = 22, VAG = 23, AUDIOQUEUE = 24 }
 
-    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
-
     /// <summary>PCM data held in memory: frames of interleaved channels.</summary>
     public partial class AudioClip : Object
     {
@@ -19,8 +17,6 @@ namespace UnityEngine
         public int channels => channelCount;
         public int frequency => sampleRate;
         public float length => sampleRate > 0 ? (float)lengthSamples / sampleRate : 0f;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public bool LoadAudioData() => true;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -68,21 +64,15 @@ namespace UnityEngine
         public float volume = 1f;
         public float pitch = 1f;
         public bool loop;
-        public bool mute;
         public bool playOnAwake = true;
         public float spatialBlend;
         public bool spatialize;
-        public bool spatializePostEffects;
         public float dopplerLevel = 1f;
-        public float spread;
         public float panStereo;
-        public float reverbZoneMix = 1f;
-        public int priority = 128;
         public float minDistance = 1f;
         public float maxDistance = 500f;
         public AudioRolloffMode rolloffMode = AudioRolloffMode.Logarithmic;
-        public bool bypassEffects, bypassListenerEffects, bypassReverbZones;
-        public bool ignoreListenerPause, ignoreListenerVolume;
+        public bool bypassListenerEffects, bypassReverbZones;
         public Audio.AudioMixerGroup outputAudioMixerGroup;
 
         private bool playing;
@@ -133,12 +123,6 @@ namespace UnityEngine
             }
         }
 
-        public int timeSamples
-        {
-            get => clip != null ? (int)(time * clip.frequency) : 0;
-            set => time = clip != null && clip.frequency > 0 ? (float)value / clip.frequency : 0f;
-        }
-
         public void Play()
         {
             if (clip == null) return;
@@ -149,9 +133,6 @@ namespace UnityEngine
             playing = true;
             paused = false;
         }
-
-        public void Play(ulong delay) => Play();
-        public void PlayDelayed(float delay) { Play(); startedAt = Time.time + delay; }
 
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
 
@@ -171,20 +152,6 @@ namespace UnityEngine
             oneShotsUntil = float.NegativeInfinity;
         }
 
-        public void Pause()
-        {
-            if (!playing || paused) return;
-            startOffset = Position;
-            paused = true;
-        }
-
-        public void UnPause()
-        {
-            if (!paused) return;
-            paused = false;
-            startedAt = Time.time;
-        }
-
         private void OnEnable()
         {
             if (playOnAwake && clip != null && !playing) Play();
@@ -195,8 +162,6 @@ namespace UnityEngine
 
     public partial class AudioListener : AudioBehaviour
     {
-        public static float volume = 1f;
-        public static bool pause;
     }
 
     public partial class AudioLowPassFilter : Behaviour
@@ -204,43 +169,11 @@ namespace UnityEngine
         public float cutoffFrequency = 5000f;
         public float lowpassResonanceQ = 1f;
     }
-
-    public partial class AudioHighPassFilter : Behaviour
-    {
-        public float cutoffFrequency = 5000f;
-        public float highpassResonanceQ = 1f;
-    }
-
-    public partial class AudioReverbFilter : Behaviour
-    {
-        public float dryLevel, room, roomHF, decayTime = 1.49f, reverbLevel;
-    }
-
-    public partial class AudioDistortionFilter : Behaviour
-    {
-        public float distortionLevel = 0.5f;
-    }
-
-    public partial class AudioEchoFilter : Behaviour
-    {
-        public float delay = 500f, decayRatio = 0.5f, dryMix = 1f, wetMix = 1f;
-    }
 }
 
 namespace UnityEngine.Audio
 {
-    public partial class AudioMixer : Object
-    {
-        private readonly System.Collections.Generic.Dictionary<string, float> parameters = new System.Collections.Generic.Dictionary<string, float>();
-        public AudioMixerGroup outputAudioMixerGroup;
-
-        public bool SetFloat(string name, float value) { parameters[name] = value; return true; }
-        public bool GetFloat(string name, out float value) => parameters.TryGetValue(name, out value);
-        public bool ClearFloat(string name) => parameters.Remove(name);
-    }
-
     public partial class AudioMixerGroup : Object
     {
-        public AudioMixer audioMixer;
     }
 }

@@ -17,7 +17,6 @@ namespace UnityEngine.Networking
     public partial class DownloadHandler : IDisposable
     {
         public byte[] data { get; protected set; }
-        public string text => data == null ? null : System.Text.Encoding.UTF8.GetString(data);
         public string error { get; protected set; }
         public bool isDone { get; protected set; }
 
@@ -31,11 +30,6 @@ namespace UnityEngine.Networking
         public void Dispose() { }
     }
 
-    public partial class DownloadHandlerBuffer : DownloadHandler
-    {
-        public static string GetContent(UnityWebRequest www) => www.downloadHandler?.text;
-    }
-
     public partial class DownloadHandlerAudioClip : DownloadHandler
     {
         private readonly AudioType type;
@@ -43,11 +37,6 @@ namespace UnityEngine.Networking
         private AudioClip clip;
 
         public DownloadHandlerAudioClip(string uri, AudioType audioType) { this.uri = uri; type = audioType; }
-        public DownloadHandlerAudioClip(Uri uri, AudioType audioType) : this(uri.AbsoluteUri, audioType) { }
-
-        public bool streamAudio { get; set; }
-        public bool compressed { get; set; }
-        public AudioClip audioClip => clip;
 
         public static AudioClip GetContent(UnityWebRequest www)
         {
@@ -79,30 +68,22 @@ namespace UnityEngine.Networking
         public const string kHttpVerbGET = "GET";
 
         public string url { get; set; }
-        public Uri uri { get => new Uri(url); set => url = value.AbsoluteUri; }
         public string method { get; set; } = kHttpVerbGET;
         public DownloadHandler downloadHandler { get; set; }
         public bool disposeDownloadHandlerOnDispose { get; set; } = true;
-        public int timeout { get; set; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
         public long responseCode { get; private set; }
         public bool isDone { get; private set; }
-        public float downloadProgress => isDone ? 1f : 0f;
         public ulong downloadedBytes { get; private set; }
 
         public UnityWebRequest() { }
-        public UnityWebRequest(string url) { this.url = url; }
-        public UnityWebRequest(Uri uri) { url = uri.AbsoluteUri; }
         public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, object uploadHandler)
         {
             this.url = url;
             this.method = method;
             this.downloadHandler = downloadHandler;
         }
-
-        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
-        public static UnityWebRequest Get(Uri uri) => Get(uri.AbsoluteUri);
 
         /// <summary>Reads the file the URI names (only file:// and plain paths reach anything here) and hands it to the download handler.</summary>
         public UnityWebRequestAsyncOperation SendWebRequest()
@@ -156,13 +137,6 @@ namespace UnityEngine.Networking
             error = text;
         }
 
-        public void Abort()
-        {
-            if (isDone) return;
-            Fail(Result.ConnectionError, "Request aborted");
-            isDone = true;
-        }
-
         public void Dispose()
         {
             if (disposeDownloadHandlerOnDispose) downloadHandler?.Dispose();
@@ -178,8 +152,6 @@ namespace UnityEngine.Networking
     {
         public static UnityWebRequest GetAudioClip(string uri, AudioType audioType)
             => new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAudioClip(uri, audioType), null);
-
-        public static UnityWebRequest GetAudioClip(Uri uri, AudioType audioType) => GetAudioClip(uri.AbsoluteUri, audioType);
     }
 
     /// <summary>Turns file bytes into an AudioClip with the file's own channels, rate and length.</summary>

@@ -12,7 +12,6 @@ namespace UnityEngine
     public enum LightType { Spot, Directional, Point, Area, Rectangle = 3, Disc }
     public enum LightShadows { None, Hard, Soft }
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
 
     public partial class Shader : Object
     {
@@ -26,8 +25,6 @@ namespace UnityEngine
                 byName[name] = shader = new Shader { name = name };
             return shader;
         }
-
-        public static int PropertyToID(string name) => name == null ? 0 : name.GetHashCode();
     }
 
     /// <summary>Holds the shader, keywords and the values set on it; HasProperty tells whether a value is held.</summary>
@@ -52,29 +49,20 @@ namespace UnityEngine
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public string[] shaderKeywords => new List<string>(keywords).ToArray();
 
         public bool HasProperty(string name) => name != null && values.ContainsKey(name);
         public void SetColor(string name, Color value) => values[name] = value;
         public Color GetColor(string name) => values.TryGetValue(name, out object value) && value is Color c ? c : default;
         public void SetFloat(string name, float value) => values[name] = value;
-        public float GetFloat(string name) => values.TryGetValue(name, out object value) && value is float f ? f : 0f;
-        public void SetInt(string name, int value) => values[name] = (float)value;
-        public int GetInt(string name) => (int)GetFloat(name);
-        public void SetVector(string name, Vector4 value) => values[name] = value;
-        public Vector4 GetVector(string name) => values.TryGetValue(name, out object value) && value is Vector4 v ? v : default;
         public void SetTexture(string name, Texture value) => values[name] = value;
         public Texture GetTexture(string name) => values.TryGetValue(name, out object value) ? value as Texture : null;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public partial class Texture : Object
     {
         public FilterMode filterMode = FilterMode.Bilinear;
         public TextureWrapMode wrapMode = TextureWrapMode.Repeat;
-        public int anisoLevel = 1;
         public virtual int width { get; set; }
         public virtual int height { get; set; }
     }
@@ -92,8 +80,6 @@ namespace UnityEngine
         public override int width { get => w; set => throw new NotSupportedException("Texture2D.width cannot be set"); }
         public override int height { get => h; set => throw new NotSupportedException("Texture2D.height cannot be set"); }
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             format = textureFormat;
@@ -109,36 +95,9 @@ namespace UnityEngine
             for (int i = 0; i < pixels.Length; i++) pixels[i] = new Color(1f, 1f, 1f, 1f);
         }
 
-        public bool Reinitialize(int width, int height) { Allocate(width, height); return true; }
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) { this.format = format; Allocate(width, height); return true; }
-
         private void CheckReadable()
         {
             if (!isReadable) throw new InvalidOperationException($"Texture '{name}' is not readable, the texture memory can not be accessed from scripts.");
-        }
-
-        public Color GetPixel(int x, int y)
-        {
-            CheckReadable();
-            x = Math.Clamp(x, 0, Math.Max(0, w - 1));
-            y = Math.Clamp(y, 0, Math.Max(0, h - 1));
-            return pixels.Length == 0 ? default : pixels[y * w + x];
-        }
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            CheckReadable();
-            if (x >= 0 && y >= 0 && x < w && y < h) pixels[y * w + x] = color;
-        }
-
-        public Color[] GetPixels() { CheckReadable(); return (Color[])pixels.Clone(); }
-
-        public Color32[] GetPixels32()
-        {
-            CheckReadable();
-            var result = new Color32[pixels.Length];
-            for (int i = 0; i < pixels.Length; i++) result[i] = pixels[i];
-            return result;
         }
 
         public void SetPixels(Color[] colors)
@@ -155,7 +114,6 @@ namespace UnityEngine
             for (int i = 0; i < pixels.Length; i++) pixels[i] = colors[i];
         }
 
-        public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
 
@@ -194,8 +152,6 @@ namespace UnityEngine
             tex.Load(image.Width, image.Height, image.Data, markNonReadable);
             return true;
         }
-
-        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
     }
 
     /// <summary>Vertex data and its bounds.</summary>
@@ -209,9 +165,6 @@ namespace UnityEngine
         private int[] triangleArray = new int[0];
 
         public Bounds bounds { get; set; }
-        public bool isReadable => true;
-        public int vertexCount => vertexArray.Length;
-        public int subMeshCount => 1;
 
         public Vector3[] vertices
         {
@@ -243,10 +196,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetVertices(List<Vector3> list) => vertices = list.ToArray();
-        public void SetTriangles(int[] list, int submesh) => triangles = list;
-        public int[] GetTriangles(int submesh) => triangles;
-
         public void Clear()
         {
             vertexArray = new Vector3[0]; normalArray = new Vector3[0]; tangentArray = new Vector4[0];
@@ -276,8 +225,6 @@ namespace UnityEngine
             normalArray = result;
         }
 
-        public void RecalculateTangents() => tangentArray = new Vector4[vertexArray.Length];
-
         internal void CopyFrom(Mesh source)
         {
             vertexArray = source.vertices; normalArray = source.normals; tangentArray = source.tangents;
@@ -290,17 +237,11 @@ namespace UnityEngine
     {
         private bool isEnabled = true;
         private Material[] list = new Material[0];
-        private bool instanced;
 
         public bool enabled { get => isEnabled; set => isEnabled = value; }
         public bool forceRenderingOff;
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         public bool receiveShadows = true;
-        public int sortingOrder;
-        public int sortingLayerID;
-        public string sortingLayerName = "Default";
-        public uint renderingLayerMask = 1;
-        public bool isVisible => isEnabled && !forceRenderingOff && gameObject != null && gameObject.activeInHierarchy;
 
         /// <summary>World-space box around the mesh this renderer draws (a point at the position without one).</summary>
         public Bounds bounds
@@ -327,29 +268,6 @@ namespace UnityEngine
         }
 
         public Material[] sharedMaterials { get => (Material[])list.Clone(); set => list = value == null ? new Material[0] : (Material[])value.Clone(); }
-
-        /// <summary>The renderer's own copies of its materials, made on first use.</summary>
-        public Material material
-        {
-            get { Instance(); return sharedMaterial; }
-            set { sharedMaterial = value; instanced = true; }
-        }
-
-        public Material[] materials
-        {
-            get { Instance(); return sharedMaterials; }
-            set { sharedMaterials = value; instanced = true; }
-        }
-
-        private void Instance()
-        {
-            if (instanced) return;
-            instanced = true;
-            var copy = (Material[])list.Clone();
-            for (int i = 0; i < copy.Length; i++)
-                if (copy[i] != null) copy[i] = new Material(copy[i]) { name = copy[i].name + " (Instance)" };
-            list = copy;
-        }
     }
 
     public partial class MeshRenderer : Renderer
@@ -361,31 +279,11 @@ namespace UnityEngine
     {
         private Mesh shared;
         public Mesh sharedMesh { get => shared; set => shared = value; }
-
-        public Mesh mesh
-        {
-            get
-            {
-                if (shared == null) return null;
-                if (!shared.name.EndsWith(" Instance", StringComparison.Ordinal))
-                {
-                    var copy = new Mesh { name = shared.name + " Instance" };
-                    copy.CopyFrom(shared);
-                    shared = copy;
-                }
-                return shared;
-            }
-            set => shared = value;
-        }
     }
 
     public partial class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh;
-        public Transform rootBone;
-        public Transform[] bones = new Transform[0];
-        public bool updateWhenOffscreen;
-        public Bounds localBounds;
 
         protected override Mesh DrawnMesh() => sharedMesh;
 
@@ -403,12 +301,8 @@ namespace UnityEngine
     public partial class LineRenderer : Renderer
     {
         private Vector3[] points = new Vector3[0];
-        public float startWidth = 1f, endWidth = 1f, widthMultiplier = 1f;
-        public Color startColor = Color.white, endColor = Color.white;
-        public Gradient colorGradient = new Gradient();
+        public float startWidth = 1f, endWidth = 1f;
         public bool useWorldSpace = true;
-        public bool loop;
-        public int numCapVertices, numCornerVertices;
 
         public int positionCount
         {
@@ -421,23 +315,14 @@ namespace UnityEngine
             if (index < 0 || index >= points.Length) throw new IndexOutOfRangeException("LineRenderer.SetPosition index out of bounds!");
             points[index] = position;
         }
-
-        public Vector3 GetPosition(int index) => points[index];
-        public void SetPositions(Vector3[] positions) { positionCount = positions.Length; Array.Copy(positions, points, positions.Length); }
-        public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, points.Length); Array.Copy(points, positions, n); return n; }
     }
 
     public partial class TrailRenderer : Renderer
     {
         public float time = 5f;
         public float minVertexDistance = 0.1f;
-        public float startWidth = 1f, endWidth = 1f, widthMultiplier = 1f;
+        public float startWidth = 1f, endWidth = 1f;
         public Color startColor = Color.white, endColor = Color.white;
-        public Gradient colorGradient = new Gradient();
-        public bool emitting = true;
-        public bool autodestruct;
-        public int numCapVertices, numCornerVertices;
-        public int positionCount => 0;
 
         public void Clear() { }
     }
@@ -448,51 +333,19 @@ namespace UnityEngine
         public Color color = Color.white;
         public float intensity = 1f;
         public float range = 10f;
-        public float spotAngle = 30f;
-        public float innerSpotAngle = 21.8f;
-        public float bounceIntensity = 1f;
-        public float colorTemperature = 6570f;
-        public bool useColorTemperature;
         public LightShadows shadows = LightShadows.None;
-        public float shadowStrength = 1f;
-        public int cullingMask = -1;
-        public int renderingLayerMask = 1;
     }
 
     public partial class Camera : Behaviour
     {
-        public static Camera main => FindFirstMain();
         public float fieldOfView = 60f;
         public float nearClipPlane = 0.3f;
-        public float farClipPlane = 1000f;
         public float aspect = 16f / 9f;
-        public bool orthographic;
-        public float orthographicSize = 5f;
-        public int cullingMask = -1;
-        public float depth;
-        public Color backgroundColor = new Color(0.19f, 0.3f, 0.47f, 0f);
-        public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
-        public int pixelWidth => 1920;
-        public int pixelHeight => 1080;
-
-        private static Camera FindFirstMain()
-        {
-            foreach (Camera camera in Object.FindObjectsOfType<Camera>())
-                if (camera.enabled && camera.gameObject.activeInHierarchy && camera.gameObject.CompareTag("MainCamera")) return camera;
-            return null;
-        }
     }
 
     public static partial class RenderSettings
     {
-        public static bool fog;
-        public static Color fogColor = Color.gray;
-        public static float fogDensity = 0.01f;
-        public static float fogStartDistance, fogEndDistance = 300f;
         public static Color ambientLight = Color.gray;
-        public static float ambientIntensity = 1f;
-        public static Material skybox;
-        public static Light sun;
     }
 
     /// <summary>Colour keys and alpha keys, evaluated by linear blending between keys.</summary>
@@ -560,16 +413,4 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-
-    public partial class VolumeProfile : ScriptableObject { }
-
-    public partial class Volume : MonoBehaviour
-    {
-        public bool isGlobal = true;
-        public float weight = 1f;
-        public float priority;
-        public float blendDistance;
-        public VolumeProfile sharedProfile;
-        public VolumeProfile profile { get => sharedProfile; set => sharedProfile = value; }
-    }
 }

@@ -20,12 +20,6 @@ namespace UnityEngine.AI
         public Vector3[] corners { get => (Vector3[])m_corners.Clone(); internal set => m_corners = value; }
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
         public void ClearCorners() { m_corners = new Vector3[0]; status = NavMeshPathStatus.PathInvalid; }
-        public int GetCornersNonAlloc(Vector3[] results)
-        {
-            int n = Math.Min(results.Length, m_corners.Length);
-            Array.Copy(m_corners, results, n);
-            return n;
-        }
     }
 
     // The walkable surface is the top (by bounds) of every enabled, non-trigger collider of the scene
@@ -78,8 +72,6 @@ namespace UnityEngine.AI
     public partial class NavMeshAgent : Behaviour
     {
         public float speed { get; set; } = 3.5f;
-        public float angularSpeed { get; set; } = 120f;
-        public float acceleration { get; set; } = 8f;
         public float stoppingDistance { get; set; }
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
@@ -88,10 +80,8 @@ namespace UnityEngine.AI
         public bool updateRotation { get; set; } = true;
         public bool isStopped { get; set; }
         public bool hasPath { get; private set; }
-        public bool pathPending => false;
         public Vector3 destination { get; set; }
         public Vector3 velocity { get; set; }
-        public float remainingDistance => hasPath ? Vector3.Distance(transform.position, destination) : 0f;
 
         public bool isOnNavMesh =>
             isActiveAndEnabled && NavMesh.SamplePosition(transform.position, out _, NavMesh.OnMeshTolerance, areaMask);
@@ -122,9 +112,6 @@ namespace UnityEngine.AI
             ResetPath();
             return true;
         }
-
-        public bool CalculatePath(Vector3 targetPosition, NavMeshPath path) =>
-            NavMesh.CalculatePath(transform.position, targetPosition, areaMask, path);
 
         private void Update()
         {

@@ -8,8 +8,6 @@ namespace UnityEngine
     [Flags]
     public enum CollisionFlags { None = 0, Sides = 1, CollidedSides = 1, Above = 2, CollidedAbove = 2, Below = 4, CollidedBelow = 4 }
 
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-
     public partial struct RaycastHit
     {
         Collider m_Collider;
@@ -21,8 +19,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider => m_Collider;
-        public Transform transform => m_Collider != null ? m_Collider.transform : null;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
     }
 
     public partial class Collider : Component
@@ -50,13 +46,6 @@ namespace UnityEngine
 
         public Vector3 ClosestPoint(Vector3 position) =>
             TryGetShape(out Shape s) ? s.Closest(position).V : position;
-
-        public Vector3 ClosestPointOnBounds(Vector3 position)
-        {
-            Bounds b = bounds;
-            Vector3 min = b.min, max = b.max;
-            return new Vector3(Math.Clamp(position.x, min.x, max.x), Math.Clamp(position.y, min.y, max.y), Math.Clamp(position.z, min.z, max.z));
-        }
 
         // A ray against this collider alone (triggers included); a ray starting inside reports nothing.
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
@@ -108,20 +97,6 @@ namespace UnityEngine
         }
     }
 
-    public partial class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; } = Vector3.zero;
-        public float radius { get; set; } = 0.5f;
-
-        internal override bool TryGetShape(out Shape shape)
-        {
-            Vector3 s = transform.lossyScale;
-            D3 c = transform.TransformPoint(center);
-            shape = Shape.Capsule(c, c, radius * MaxAbs(MaxAbs(s.x, s.y), s.z));
-            return true;
-        }
-    }
-
     public partial class CapsuleCollider : Collider
     {
         public Vector3 center { get; set; } = Vector3.zero;
@@ -136,48 +111,11 @@ namespace UnityEngine
         }
     }
 
-    // Stands in by the box of its mesh's bounds.
-    public partial class MeshCollider : Collider
-    {
-        public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
-
-        internal override bool TryGetShape(out Shape shape)
-        {
-            shape = default;
-            if (sharedMesh == null) return false;
-            Bounds b = sharedMesh.bounds;
-            shape = BoxCollider.BoxShape(this, b.center, b.size);
-            return true;
-        }
-    }
-
     // Plain state: no dynamics are simulated.
     public partial class Rigidbody : Component
     {
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
         public bool detectCollisions { get; set; } = true;
-        public float mass { get; set; } = 1f;
-        public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-
-        public void MovePosition(Vector3 position) => transform.position = position;
-
-        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
-        public void AddForce(Vector3 force, ForceMode mode)
-        {
-            if (isKinematic) return;
-            velocity += mode switch
-            {
-                ForceMode.Force => force * (Time.fixedDeltaTime / mass),
-                ForceMode.Acceleration => force * Time.fixedDeltaTime,
-                ForceMode.Impulse => force / mass,
-                _ => force,
-            };
-        }
     }
 
     // An upright capsule moved by Move, which stops at and slides along non-trigger colliders.
@@ -187,10 +125,6 @@ namespace UnityEngine
         public Vector3 center { get; set; } = Vector3.zero;
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
-        public float slopeLimit { get; set; } = 45f;
-        public float stepOffset { get; set; } = 0.3f;
-        public float skinWidth { get; set; } = 0.08f;
-        public float minMoveDistance { get; set; } = 0.001f;
         public bool detectCollisions { get; set; } = true;
         public bool isGrounded { get; private set; }
         public Vector3 velocity { get; private set; }
