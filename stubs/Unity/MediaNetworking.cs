@@ -205,32 +205,24 @@ namespace UnityEngine.Networking
         private static AudioClip Ogg(byte[] bytes, string name)
         {
             using var reader = new NVorbis.VorbisReader(new MemoryStream(bytes), true);
-            int channels = reader.Channels;
-            var samples = new List<float>();
-            var buffer = new float[4096 * Math.Max(1, channels)];
-            int read;
-            while ((read = reader.ReadSamples(buffer, 0, buffer.Length)) > 0)
-                for (int i = 0; i < read; i++) samples.Add(buffer[i]);
-            return Make(name, samples, channels, reader.SampleRate);
+            return Decoded(name, reader.Channels, reader.SampleRate, reader.ReadSamples);
         }
 
         private static AudioClip Mp3(byte[] bytes, string name)
         {
-            var reader = new NLayer.MpegFile(new MemoryStream(bytes));
-            try
-            {
-                int channels = reader.Channels;
-                var samples = new List<float>();
-                var buffer = new float[4096 * Math.Max(1, channels)];
-                int read;
-                while ((read = reader.ReadSamples(buffer, 0, buffer.Length)) > 0)
-                    for (int i = 0; i < read; i++) samples.Add(buffer[i]);
-                return Make(name, samples, channels, reader.SampleRate);
-            }
-            finally
-            {
-                reader.Dispose();
-            }
+            using var reader = new NLayer.MpegFile(new MemoryStream(bytes));
+            return Decoded(name, reader.Channels, reader.SampleRate, reader.ReadSamples);
+        }
+
+        // Reads a decoder's interleaved samples to the end.
+        private static AudioClip Decoded(string name, int channels, int rate, Func<float[], int, int, int> read)
+        {
+            var samples = new List<float>();
+            var buffer = new float[4096 * Math.Max(1, channels)];
+            int count;
+            while ((count = read(buffer, 0, buffer.Length)) > 0)
+                for (int i = 0; i < count; i++) samples.Add(buffer[i]);
+            return Make(name, samples, channels, rate);
         }
 
         /// <summary>RIFF/WAVE with 8/16/24/32-bit PCM or 32-bit float samples.</summary>
