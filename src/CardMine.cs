@@ -358,7 +358,7 @@ namespace LorsaLio
             bool feint = face == Ziro && Random.Range(0f, 100f) < Plugin.CardFeintChance.Value;
             double reveal = Now;
             // A false Rysu shows for a second, then burns for the length of the burn sound.
-            double burnAt = feint ? reveal + 1d : reveal + 0.5d;
+            double burnAt = feint ? reveal + 1d : reveal;
             double ziroAt = feint ? burnAt + Mathf.Clamp(CardAudio.Length("burn", 1f), 0.5f, 2f) : burnAt;
             if (face == Ziro) { o.PunishAt = ziroAt + 1.2d; o.EndAt = o.PunishAt + 0.5d; }
             else { o.RewardAt = reveal + 0.6d; o.EndAt = reveal + 2.5d; }

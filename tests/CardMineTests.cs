@@ -95,6 +95,7 @@ public class CardMineTests
         Plugin.CardPunishmentMode.Value = kind;
         Assert.All(Offer(player, out _), face => Assert.Equal("Ziro", face));
         Choose(player, 1);
+        Assert.Equal("Ziro", GameObject.Find("Cards.Card1").GetComponentInChildren<TMPro.TextMeshPro>().text);
         Assert.True(Game.Until(() => player.isPlayerDead, seconds), Log());
         Assert.Equal(cause, player.causeOfDeath);
         Assert.True(Game.Logged($"[Cards] Punishment={kind}, target=0"), Log());
@@ -128,6 +129,9 @@ public class CardMineTests
         Game.Walk(player, 2.5f);
         Assert.True(Game.Logged("walked away from the offer; escape sequence started"), Log());
         Assert.NotNull(player.GetComponent<CardEscapeSequence>());
+        Assert.True(Game.Until(() => GameObject.Find("Clock.ActivationLED") != null, 12f), Log());
+        Assert.NotNull(GameObject.Find("Clock.ActivationLED").GetComponent<Light>());
+        Assert.True(Game.Logged("[Cards Escape] Activation pitch="), Log());
         Assert.True(Game.Until(() => player.isPlayerDead, 18f), Log());
         Assert.Equal(CauseOfDeath.Blast, player.causeOfDeath);
         Assert.True(Game.Logged("[Cards Escape] Nine simultaneous normal-radius blasts"), Log());

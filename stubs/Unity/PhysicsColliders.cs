@@ -97,6 +97,18 @@ namespace UnityEngine
         }
     }
 
+    // A primitive sphere's collider: radius 0.5 about the object's origin, scaled by its largest axis.
+    public partial class SphereCollider : Collider
+    {
+        internal override bool TryGetShape(out Shape shape)
+        {
+            Vector3 s = transform.lossyScale;
+            D3 c = transform.position;
+            shape = Shape.Capsule(c, c, 0.5f * MaxAbs(MaxAbs(s.x, s.y), s.z));
+            return true;
+        }
+    }
+
     public partial class CapsuleCollider : Collider
     {
         public Vector3 center { get; set; } = Vector3.zero;
