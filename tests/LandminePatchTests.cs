@@ -117,23 +117,119 @@ public class LandminePatchTests : IDisposable
         Assert.False(Game.Logged("patches were missing") || Game.Logged("Patching exception"), string.Join("\n", LogHistory.Lines));
     }
 
-    [Theory]
-    [InlineData(3, "[DemonCore] Activated mine=")]
-    [InlineData(4, "[ChompCall] Spawned one Eyeless Dog")]
-    [InlineData(5, "[TpMine] player=0,")]
-    [InlineData(6, "[Anvil] Marked player=0,")]
-    [InlineData(8, "[Bloom] Activated mine=")]
-    [InlineData(11, "[Bee] Activated mine=")]
-    [InlineData(12, "[Leviathan] Native attack started")]
-    public void SteppingOffStartsTheVariantsOwnEffect(int variant, string line)
+    /// <summary>Walks the player over a variant's mine in the laid-out world: its own effect follows, no native blast.</summary>
+    private PlayerControllerB StepOnVariant(int variant)
     {
         (PlayerControllerB player, CustomMineHandle _) = Round(variant);
         BuildWorld();
         StepOnAndOff(player);
-        Assert.True(Game.Until(() => Game.Logged(line), 5f), string.Join("\n", LogHistory.Lines));
-        Assert.False(Game.Logged("[MineDiagnostics] Explosion before"));
-        Assert.False(Game.Logged("no player activator"));
-        if (variant == 8 || variant == 11) Assert.True(Game.Logged("player=0,"));
+        Assert.False(Game.Logged("[MineDiagnostics] Explosion before"), string.Join("\n", LogHistory.Lines));
+        return player;
+    }
+
+    /// <summary>Walks the player onto the mine until its effect has started, then stops them where they stand.</summary>
+    private static void WalkUntil(PlayerControllerB player, Func<bool> started)
+    {
+        player.moveInputVector = new Vector2(0f, 1f);
+        Assert.True(Game.Until(started, 2f), string.Join("\n", LogHistory.Lines));
+        player.moveInputVector = Vector2.zero;
+    }
+
+    /// <summary>The one spawned enemy of a kind.</summary>
+    private static T Spawned<T>() where T : EnemyAI =>
+        Assert.Single(UnityEngine.Object.FindObjectsOfType<T>(), enemy => enemy.IsSpawned);
+
+    [Theory]
+    [InlineData(20f, true)]
+    [InlineData(3f, false)]
+    public void DemonCoreHurtsPlayersWithinItsRadiusOverTime(float radius, bool hurt)
+    {
+        (PlayerControllerB player, CustomMineHandle _) = Round(3);
+        Plugin.CoreRadius.Value = radius;
+        StepOnAndOff(player);
+        Assert.True(Game.Logged("[DemonCore] Activated mine="), string.Join("\n", LogHistory.Lines));
+        // Walked on past the core, the player keeps losing health only while within its radius.
+        int health = player.health;
+        Game.Seconds(3f);
+        Assert.Equal(hurt, player.health < health);
+    }
+
+    [Fact]
+    public void ChompCallSpawnsOneEyelessDogOnTheNavMeshNearTheMine()
+    {
+        StepOnVariant(4);
+        Assert.True(Game.Until(() => Game.Logged("[ChompCall] Spawned one Eyeless Dog"), 2f), string.Join("\n", LogHistory.Lines));
+        Vector3 dog = Spawned<MouthDogAI>().transform.position;
+        Assert.True(Mathf.Abs(dog.y - 0.5f) < 0.05f && new Vector2(dog.x, dog.z).magnitude < 8f, dog.ToString());
+    }
+
+    [Fact]
+    public void TeleportSendsTheActivatorToTheInsideNode()
+    {
+        (PlayerControllerB player, CustomMineHandle _) = Round(5);
+        BuildWorld();
+        Plugin.TpInsideChance.Value = 100f;
+        WalkUntil(player, () => player.isInsideFactory);
+        Vector3 at = player.transform.position;
+        Assert.True(new Vector2(at.x + 40f, at.z - 40f).magnitude < 5.5f, at.ToString());
+        Assert.False(player.isPlayerDead);
+    }
+
+    [Fact]
+    public void AnvilCrushesTheActivatorAfterTheDelayAndLeavesTheRegister()
+    {
+        PlayerControllerB player = StepOnVariant(6);
+        Game.Seconds(Plugin.AnvilDelayMin.Value - 1f);
+        Assert.False(player.isPlayerDead);
+        Assert.True(Game.Until(() => player.isPlayerDead, 7f), string.Join("\n", LogHistory.Lines));
+        Assert.Equal(CauseOfDeath.Crushing, player.causeOfDeath);
+        Engine.Step(2);
+        GrabbableObject loot = Assert.Single(UnityEngine.Object.FindObjectsOfType<GrabbableObject>(), g => g.name.StartsWith("CashRegisterItem"));
+        Assert.True(loot.IsSpawned && loot.scrapValue >= 100 && Vector3.Distance(loot.transform.position, player.transform.position) < 1f);
+    }
+
+    [Fact]
+    public void BloomSuffocatesTheActivatorAndBurstsWhereTheyStood()
+    {
+        PlayerControllerB player = StepOnVariant(8);
+        Assert.NotNull(GameObject.Find("LandMineBloomGas"));
+        Assert.False(player.isPlayerDead);
+        Assert.True(Game.Until(() => player.isPlayerDead, Plugin.BloomDelay.Value + 1f), string.Join("\n", LogHistory.Lines));
+        Assert.Equal(CauseOfDeath.Suffocation, player.causeOfDeath);
+        Assert.True(Vector3.Distance(Spawned<CadaverBloomAI>().transform.position, player.transform.position) < 0.1f);
+    }
+
+    [Fact]
+    public void BeeHiveCoversTheActivatorsHeadThenDropsAsLoot()
+    {
+        (PlayerControllerB player, CustomMineHandle _) = Round(11);
+        BuildWorld();
+        Plugin.BeeDuration.Value = 1f;
+        player.playerBodyAnimator = player.gameObject.AddComponent<Animator>();
+        player.playerGlobalHead = new GameObject("Head").transform;
+        player.playerGlobalHead.SetParent(player.transform, false);
+        player.playerGlobalHead.localPosition = new Vector3(0f, 1.7f, 0f);
+        StepOnAndOff(player);
+        Assert.True(Game.Until(() => Game.Logged("[Bee] Pursuit started player=0"), 8f), string.Join("\n", LogHistory.Lines));
+        GrabbableObject hive = Assert.Single(UnityEngine.Object.FindObjectsOfType<GrabbableObject>(), g => g.name.StartsWith("Hive"));
+        Assert.True(Vector3.Distance(hive.transform.position, player.playerGlobalHead.position) < 0.3f, hive.transform.position.ToString());
+        Assert.False(hive.grabbable);
+        Engine.Step(2);
+        Assert.Same(player, Spawned<RedLocustBees>().targetPlayer);
+        Assert.True(Game.Until(() => hive.grabbable && hive.reachedFloorTarget, 4f), string.Join("\n", LogHistory.Lines));
+        Assert.True(!hive.isHeld && hive.scrapValue >= 50 && Mathf.Abs(hive.transform.position.y - 0.5f) < 0.3f, hive.transform.position.ToString());
+    }
+
+    [Fact]
+    public void LeviathanEmergesOnceAtTheActivator()
+    {
+        (PlayerControllerB player, CustomMineHandle mine) = Round(12);
+        BuildWorld();
+        WalkUntil(player, () => mine.Mine.AbductionTriggered);
+        Assert.True(Game.Until(() => Game.Logged("[Leviathan] Native attack started"), 3f), string.Join("\n", LogHistory.Lines));
+        SandWormAI worm = Spawned<SandWormAI>();
+        Assert.True(worm.inSpecialAnimation);
+        Assert.True(Vector3.Distance(worm.transform.position, player.transform.position) < 0.1f, worm.transform.position.ToString());
     }
 
     [Theory]
@@ -147,8 +243,15 @@ public class LandminePatchTests : IDisposable
         Assert.True(Game.Until(() => Game.Logged(line), 2f), string.Join("\n", LogHistory.Lines));
         player.moveInputVector = Vector2.zero;
         // Started while the player still stands on the mine, not when leaving it.
-        Assert.True(player.transform.position.z < 0.5f, player.transform.position.ToString());
+        Vector3 start = player.transform.position;
+        Assert.True(start.z < 0.5f, start.ToString());
         Assert.False(mine.Landmine.hasExploded);
+        if (variant != 10) return;
+        // The abduction lands the player alive near the outside node, at least MinDistance away.
+        Assert.True(Game.Until(() => Game.Logged("[Abduction] Landed player=0"), 15f), string.Join("\n", LogHistory.Lines));
+        Vector3 at = player.transform.position;
+        Assert.True(Vector3.Distance(start, at) >= Plugin.AbductionMinDistance.Value && new Vector2(at.x, at.z - 80f).magnitude < 6f, at.ToString());
+        Assert.False(player.isPlayerDead);
     }
 
     [Theory]
