@@ -239,9 +239,7 @@ public class LandminePatchTests : IDisposable
     {
         (PlayerControllerB player, CustomMineHandle mine) = Round(variant);
         BuildWorld();
-        player.moveInputVector = new Vector2(0f, 1f);
-        Assert.True(Game.Until(() => Game.Logged(line), 2f), string.Join("\n", LogHistory.Lines));
-        player.moveInputVector = Vector2.zero;
+        WalkUntil(player, () => Game.Logged(line));
         // Started while the player still stands on the mine, not when leaving it.
         Vector3 start = player.transform.position;
         Assert.True(start.z < 0.5f, start.ToString());
