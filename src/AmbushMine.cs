@@ -119,8 +119,9 @@ namespace LorsaLio
         private static void Ensure()
         {
             NetworkManager active = NetworkManager.Singleton;
-            // A manager that is not listening counts as none, so leaving a session clears all state.
-            if (active != null && !active.IsListening) active = null;
+            // A manager that is not listening counts as none, so leaving a session clears all state;
+            // so does a client that is not yet connected, whose requests could be dropped.
+            if (active != null && (!active.IsListening || !active.IsServer && !active.IsConnectedClient)) active = null;
             if (manager == active) return;
             if (manager != null && manager.CustomMessagingManager != null)
                 manager.CustomMessagingManager.UnregisterNamedMessageHandler(Channel);

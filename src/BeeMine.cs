@@ -113,7 +113,9 @@ namespace LorsaLio
         internal static void Tick()
         {
             NetworkManager current = NetworkManager.Singleton;
-            if (current != null && !current.IsListening)
+            // A manager that is not listening, or a client not yet connected (its requests could be
+            // dropped), counts as none.
+            if (current != null && (!current.IsListening || !current.IsServer && !current.IsConnectedClient))
             {
                 current = null;
             }

@@ -56,8 +56,8 @@ namespace LorsaLio
         {
             var current = NetworkManager.Singleton;
             // A manager that is not listening counts as none, so leaving a session clears all
-            // state.
-            if (current != null && !current.IsListening) current = null;
+            // state; so does a client that is not yet connected, whose requests could be dropped.
+            if (current != null && (!current.IsListening || !current.IsServer && !current.IsConnectedClient)) current = null;
             if (manager != current)
             {
                 if (manager != null && manager.CustomMessagingManager != null)
