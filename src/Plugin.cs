@@ -1,792 +1,347 @@
 using System;
-using System.Collections;
-using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
-using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using GameNetcodeStuff;
 using HarmonyLib;
 using LethalLib.Modules;
-using Unity.Netcode;
+using LorsaLio.Behaviours;
 using UnityEngine;
-using UnityEngine.AI;
-using UnityEngine.Events;
-using UnityEngine.InputSystem;
-using UnityEngine.UI;
-using DunGen;
-using TMPro;
 
-namespace LorsaLio
+namespace LorsaLio;
+
+[BepInPlugin(GUID, NAME, VERSION)]
+[BepInDependency("evaisa.lethallib")]
+public class Plugin : BaseUnityPlugin
 {
-    internal static class CardPunishments
+    public static Plugin Instance;
+    public Item customMineData;
+    public static GameObject customMinePrefab;
+    public const string GUID = "galrorex.landmines";
+    public const string NAME = "LorsaLio";
+    public const string VERSION = "0.1.4";
+    internal static bool IsTestBuild
     {
-        /// <summary>
-        /// True only while the network session is listening and the ship is not in its orbit phase;
-        /// every coroutine here re-checks it each frame so effects stop when the round ends.
-        /// </summary>
-        internal static bool InRound => NetworkManager.Singleton != null && NetworkManager.Singleton.IsListening && StartOfRound.Instance != null && !StartOfRound.Instance.inShipPhase;
-
-        /// <summary>
-        /// Runs on every peer with the same arguments; each branch decides itself whether this peer
-        /// acts, so seed must match everywhere for the random choices to agree.
-        /// </summary>
-        internal static void Begin(ulong target, int kind, int seed, Vector3 point, bool indoors, float launchHeight, CardThwomp.Settings thwomp)
-        {
-            PlayerControllerB player = Tp2Mine.Player(target);
-            if (!InRound || player == null || player.isPlayerDead)
-            {
-                return;
-            }
-            Plugin.Log.LogInfo($"[Cards] Punishment={kind}, target={target}, indoors={indoors}.");
-            // Kind 1 is handled exactly like kind 3, the falling block.
-            if (kind == 1)
-            {
-                kind = 3;
-            }
-            // Only the owning client moves the player's character controller, so the launch
-            // coroutine runs just there.
-            if (kind == 2 && player.IsOwner)
-            {
-                ThrowRunner.Instance.StartCoroutine(Launch(player, indoors, seed, launchHeight));
-            }
-            if (kind == 3)
-            {
-                CardThwomp.Begin(target, seed, point, thwomp);
-            }
-            if (kind == 4)
-            {
-                ThrowRunner.Instance.StartCoroutine(Lightning(player, seed));
-            }
-            if (kind == 5)
-            {
-                ThrowRunner.Instance.StartCoroutine(Countdown(player));
-            }
-            // The anvil punishment is started only on the server.
-            if (kind == 6 && NetworkManager.Singleton.IsServer)
-            {
-                AnvilMine.ActivateCard(player);
-            }
-        }
-
-        /// <summary>
-        /// Kills only through the owner, because KillPlayer must run on the client that controls
-        /// the player; non-owners call this harmlessly.
-        /// </summary>
-        internal static void Kill(PlayerControllerB player, CauseOfDeath cause, Vector3 force)
-        {
-            if (InRound && player != null && player.IsOwner && !player.isPlayerDead)
-            {
-                player.KillPlayer(force, true, cause, 0, Vector3.zero, false);
-            }
-        }
-
-        /// <summary>
-        /// Prefers the HDRP unlit shader and falls back to a built-in one; the colour is also
-        /// written to _UnlitColor because the HDRP shader reads that property rather than the main
-        /// colour.
-        /// </summary>
-        private static Material Material(Color color)
-        {
-            Material material = new Material(Shader.Find("HDRP/Unlit") ?? Shader.Find("Unlit/Color"));
-            material.color = color;
-            if (material.HasProperty("_UnlitColor"))
-            {
-                material.SetColor("_UnlitColor", color);
-            }
-            return material;
-        }
-
-        /// <summary>
-        /// Outdoors throws the player straight up; indoors dashes them sideways into the nearest
-        /// wall found by the seeded search.
-        /// </summary>
-        private static IEnumerator Launch(PlayerControllerB player, bool indoors, int seed, float height)
-        {
-            if (!InRound || player == null || player.isPlayerDead)
-            {
-                yield break;
-            }
-            if (!indoors)
-            {
-                // Launch speed from v = sqrt(2 g h) with g = 35, so the rise stops near the
-                // requested height; for height 10, speed is sqrt(700), about 26.5 units per
-                // second.
-                float speed = Mathf.Sqrt(2f * 35f * height);
-                float began = Time.realtimeSinceStartup;
-                // Capped at 8 seconds so a player who never lands does not keep the coroutine
-                // alive.
-                while (InRound && player != null && !player.isPlayerDead && Time.realtimeSinceStartup - began < 8f)
-                {
-                    float age = Time.realtimeSinceStartup - began;
-                    if (speed > 0f)
-                    {
-                        player.thisController.Move(Vector3.up * speed * Time.deltaTime);
-                        speed -= 35f * Time.deltaTime;
-                        // Fall values are cleared while rising so the game does not treat the
-                        // ascent as a fall.
-                        player.fallValue = player.fallValueUncapped = 0f;
-                    }
-                    else
-                    {
-                        // Once descending, fall values are pinned to at least -50 so landing
-                        // registers as a lethal fall.
-                        player.fallValue = Mathf.Min(player.fallValue, -50f);
-                        player.fallValueUncapped = Mathf.Min(player.fallValueUncapped, -50f);
-                        // The 0.7 second grace stops the first frame, when the player is still on
-                        // the ground, from ending the loop.
-                        if (player.thisController.isGrounded && age > 0.7f)
-                        {
-                            break;
-                        }
-                    }
-                    yield return null;
-                }
-                yield break;
-            }
-            // Seeded so every peer computing this picks the same direction.
-            System.Random random = new System.Random(seed);
-            Vector3 direction = Vector3.forward;
-            float score = -1f;
-            Vector3 origin = player.transform.position + Vector3.up;
-            // Samples 24 random horizontal directions within 35 units, keeping only near-vertical
-            // surfaces (normal y under 0.5), i.e. walls rather than floors or ceilings.
-            for (int i = 0; i < 24; i++)
-            {
-                float angle = (float)(random.NextDouble() * Math.PI * 2.0);
-                Vector3 candidate = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
-                if (Physics.SphereCast(origin, 0.25f, candidate, out RaycastHit input, 35f, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore) && Mathf.Abs(input.normal.y) < 0.5f)
-                {
-                    // Walls farther than 1 unit score 100 minus distance, so the nearest usable
-                    // wall wins; walls within 1 unit score negative and are chosen only if nothing
-                    // else is found. With no hit the direction stays forward.
-                    float value = input.distance > 1f ? 100f - input.distance : -input.distance;
-                    if (value > score)
-                    {
-                        score = value;
-                        direction = candidate;
-                    }
-                }
-            }
-            // Gives up after 3 seconds if no wall is reached.
-            float until = Time.realtimeSinceStartup + 3f;
-            while (InRound && player != null && !player.isPlayerDead && Time.realtimeSinceStartup < until)
-            {
-                float step = 30f * Time.deltaTime;
-                // Casts ahead by one frame's step plus a margin so a fast move cannot pass through
-                // a thin wall; the player is placed 0.1 short of the hit before being killed.
-                if (Physics.SphereCast(player.transform.position + Vector3.up, 0.25f, direction, out RaycastHit barricade, step + 0.15f, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore) && Mathf.Abs(barricade.normal.y) < 0.5f)
-                {
-                    player.thisController.Move(direction * Mathf.Max(0f, barricade.distance - 0.1f));
-                    Kill(player, CauseOfDeath.Bludgeoning, direction * 35f);
-                    yield break;
-                }
-                CollisionFlags hit = player.thisController.Move(direction * step);
-                // Fallback when the controller itself reports a side collision the cast missed.
-                if ((hit & CollisionFlags.Sides) != 0)
-                {
-                    Kill(player, CauseOfDeath.Bludgeoning, direction * 35f);
-                    yield break;
-                }
-                yield return null;
-            }
-        }
-
-        /// <summary>
-        /// A flickering arc around the player for 1.2 seconds, then a tall bolt, thunder, an
-        /// explosion and an electrocution kill; the finally block removes the line and its material
-        /// even if the coroutine is stopped early.
-        /// </summary>
-        private static IEnumerator Lightning(PlayerControllerB player, int seed)
-        {
-            GameObject root = new GameObject("Obnelor.Lightning");
-            // Components above 1 give an HDR colour that blooms brighter than plain white.
-            Material material = Material(new Color(5f, 7f, 12f));
-            LineRenderer line = root.AddComponent<LineRenderer>();
-            line.sharedMaterial = material;
-            line.positionCount = 14;
-            line.startWidth = 0.12f;
-            line.endWidth = 0.04f;
-            line.enabled = false;
-            float start = Time.realtimeSinceStartup;
-            // Seeded so jitter is identical on every peer.
-            System.Random random = new System.Random(seed);
-            try
-            {
-                while (InRound && player != null && !player.isPlayerDead && Time.realtimeSinceStartup - start < 1.2f)
-                {
-                    // Visible for one of every three twelfths of a second, producing the flicker.
-                    line.enabled = (int)((Time.realtimeSinceStartup - start) * 12f) % 3 == 0;
-                    for (int i = 0; i < 14; i++)
-                    {
-                        line.SetPosition(i, player.transform.position + Vector3.up * (1f + i * 0.12f) + new Vector3((float)random.NextDouble() - 0.5f, 0f, (float)random.NextDouble() - 0.5f) * 0.7f);
-                    }
-                    yield return null;
-                }
-                if (!InRound || player == null || player.isPlayerDead)
-                {
-                    // Target died or the round ended during the warm-up, so no strike.
-                    yield break;
-                }
-                Vector3 point = player.transform.position;
-                line.enabled = true;
-                line.startWidth = 0.5f;
-                for (int i = 0; i < 14; i++)
-                {
-                    // First point stays at the player's feet; the rest climb 5 units each, 65
-                    // units total, with up to 1.5 units of sideways jitter.
-                    line.SetPosition(i, point + Vector3.up * (i * 5) + new Vector3(i == 0 ? 0f : (float)random.NextDouble() * 3f - 1.5f, 0f, i == 0 ? 0f : (float)random.NextDouble() * 3f - 1.5f));
-                }
-                Thunder(point);
-                Kill(player, CauseOfDeath.Electrocution, Vector3.down * 4f);
-                Burst(point, 4f);
-                yield return new WaitForSecondsRealtime(0.25f);
-            }
-            finally
-            {
-                if (root != null)
-                {
-                    UnityEngine.Object.Destroy(root);
-                }
-                if (material != null)
-                {
-                    UnityEngine.Object.Destroy(material);
-                }
-            }
-        }
-
-        /// <summary>
-        /// Shows 10, then 9, then 0 above the player's head over 2.2 seconds before exploding; the
-        /// displayed numbers do not match elapsed time.
-        /// </summary>
-        private static IEnumerator Countdown(PlayerControllerB player)
-        {
-            GameObject root = new GameObject("Obnelor.Countdown");
-            TextMeshPro text = root.AddComponent<TextMeshPro>();
-            if (HUDManager.Instance != null)
-            {
-                text.font = HUDManager.Instance.controlTipLines[0].font;
-            }
-            text.fontSize = 4f;
-            text.alignment = TextAlignmentOptions.Center;
-            text.color = Color.red;
-            float start = Time.realtimeSinceStartup;
-            try
-            {
-                while (InRound && player != null && !player.isPlayerDead && Time.realtimeSinceStartup - start < 2.2f)
-                {
-                    float age = Time.realtimeSinceStartup - start;
-                    root.transform.position = player.transform.position + Vector3.up * 2.6f;
-                    PlayerControllerB viewer = GameNetworkManager.Instance?.localPlayerController;
-                    if (viewer != null)
-                    {
-                        // Billboarded toward the local camera so the text stays readable from any
-                        // peer.
-                        root.transform.rotation = Quaternion.LookRotation(root.transform.position - viewer.gameplayCamera.transform.position);
-                    }
-                    text.text = age < 1f ? "10" : age < 2f ? "9" : "0";
-                    yield return null;
-                }
-                if (InRound && player != null && !player.isPlayerDead)
-                {
-                    Burst(player.transform.position, 6f);
-                    Kill(player, CauseOfDeath.Blast, Vector3.up * 5f);
-                }
-            }
-            finally
-            {
-                if (root != null)
-                {
-                    UnityEngine.Object.Destroy(root);
-                }
-            }
-        }
-
-        private static void Burst(Vector3 position, float radius)
-        {
-            // Inner radius is 60 percent of the outer; for radius 6 that is 3.6 and 6.
-            MineDiagnostics.Explosion(position + Vector3.up, true, radius * 0.6f, radius, 70, 0f, null, false, false);
-        }
-
-        /// <summary>
-        /// Borrows the first stormy-weather strike clip found, even from inactive objects, and
-        /// plays it once; silent when no storm weather is loaded.
-        /// </summary>
-        private static void Thunder(Vector3 point)
-        {
-            foreach (StormyWeather storm in Resources.FindObjectsOfTypeAll<StormyWeather>())
-            {
-                if (storm.strikeSFX != null && storm.strikeSFX.Length > 0 && storm.strikeSFX[0] != null)
-                {
-                    GameObject sound = new GameObject("Obnelor.ThunderAudio") { transform = { position = point } };
-                    AudioSource audio = sound.AddComponent<AudioSource>();
-                    audio.spatialBlend = 1f;
-                    audio.spatialize = false;
-                    audio.minDistance = 3f;
-                    audio.maxDistance = 70f;
-                    audio.rolloffMode = AudioRolloffMode.Linear;
-                    // Reuses the mine's mixer group so the sound follows the game's volume
-                    // routing.
-                    Landmine m = Plugin.customMinePrefab.GetComponentInChildren<Landmine>(true);
-                    if (m != null && m.mineAudio != null)
-                    {
-                        audio.outputAudioMixerGroup = m.mineAudio.outputAudioMixerGroup;
-                    }
-                    audio.PlayOneShot(storm.strikeSFX[0]);
-                    UnityEngine.Object.Destroy(sound, storm.strikeSFX[0].length + 0.2f);
-                    return;
-                }
-            }
-        }
+        get { return VERSION.Split('.').Length > 3; }
     }
-    /// <summary>
-    /// Replaces a dead body's skinned meshes with baked, squashed copies and hides the originals;
-    /// OnDestroy restores them and frees the baked meshes.
-    /// </summary>
-    internal sealed class FlatCardCorpse : MonoBehaviour
+    internal static ConfigEntry<bool> TerminalFireworkEnabled;
+    internal static ConfigEntry<bool> TerminalRemoveBody, AbductionHideVisor;
+    internal static ConfigEntry<float> TerminalCheckInterval, TerminalChance, TerminalDistance, TerminalHeight, TerminalSpeed, TerminalFxScale, AbductionMinDistance, AbductionMaxDistance, AbductionHeight, AbductionSpeed, AbductionRise, AbductionDescent;
+    internal static ConfigEntry<float> AbductionSoundGain;
+    internal static ConfigEntry<float> LeviathanDelay, LeviathanLifetime;
+    internal static ConfigEntry<bool> LeviathanIndoors;
+    internal static ConfigEntry<float> PickupEvasionChance;
+    internal static ConfigEntry<float> CardSpeed, CardTimeout, CardFeintChance, CardLaunchHeight, CardThwompHover, CardThwompFall, CardThwompHold, CardThwompRise, CardThwompHeight, CardThwompSize, CardThwompGain;
+    internal static ConfigEntry<int> CardPunishmentMode;
+    internal static ConfigEntry<bool> CardAllZiro;
+    internal static ConfigEntry<float> CardEscapeDistance, CardEscapeRecall, CardEscapeInterval, CardEscapeRadius, CardEscapeHeight, CardEscapeScale, CardEscapeFx;
+    internal static ConfigEntry<float> CardEscapeHold, CardEscapeReturnLook, CardEscapeLookUp, CardEscapeApproach, CardEscapeSky, CardEscapeDistanceScale, CardEscapeInteriorDistance, CardEscapeWarningPitch, CardEscapeBlastPitch;
+    internal static ConfigEntry<int> CardScrap, CardHeal;
+    internal static ConfigEntry<float> AmbushWarning, AmbushDiameter, AmbushSky, AmbushExplosionScale, AmbushVolume, AmbushCooldown, AmbushDeathDelay;
+    internal static ConfigEntry<float> AmbushWindVolume, AmbushNearDistance;
+    internal static ConfigEntry<float> Tp2VoiceGain, Tp2FlashGain, Tp2BellGain, Tp2MelodyGain, Tp2Height, Tp2Descent, Tp2VoiceAt, Tp2TeleportAt, Tp2FrameTime;
+    internal static ConfigEntry<int> Tp2ValueMin, Tp2ValueMax;
+    internal static ConfigEntry<bool> Tp2Reward;
+    internal static ConfigEntry<bool> TpPumaDespawn, TpPumaGroundAttack;
+    internal static ConfigEntry<float> TpPumaDespawnDelay, TpPumaChance, TpPumaDistance, TpPumaFacing;
+    internal static ConfigEntry<float> BloomDelay, BloomGasScale, BloomGasDuration, BloomGasGain, BloomTargetRadius;
+    internal static ConfigEntry<float> MimicInterval, MimicDelay, MimicScale, MimicLightHeight, MimicExplosion, MimicCashWeight, MimicGoldWeight;
+    public static ConfigEntry<float> ThrowSpeed, UpwardBoost, Gravity, SpinSpeed, CastRadius, MisfirePercent, FloorPercent, SlopePercent, WallPercent;
+    public static ConfigEntry<bool> EnableThrow;
+    internal static ConfigEntry<float>[] VariantWeights;
+    internal static ConfigEntry<float> DisarmSeconds;
+    internal static ConfigEntry<float> BeeDuration, BeeSpeed, BeeAttachTime, BeeHoverTime, BeeDropTime, BeeSpawnDelay, BeePopVolume;
+    internal static ConfigEntry<int> BeeValueMin, BeeValueMax;
+    internal static ConfigEntry<float> CoreRadius, CoreDuration, CoreMinDamage, CoreMaxDamage;
+    internal static ConfigEntry<float> CoreLight, CoreNoise, CoreNoiseRamp, CoreHum;
+    internal static ConfigEntry<bool> ScreamerEnabled, FollowEnabled;
+    internal static ConfigEntry<float> FollowSpeed, FollowMaxSpeed, FollowDuration, FollowChance;
+    internal static ConfigEntry<float> TimerBeepVolume;
+    internal static ConfigEntry<bool> TimerBeepEnabled;
+    internal static ConfigEntry<float> TpInsideChance, TpVolume;
+    internal static ConfigEntry<float> AnvilDelayMin, AnvilDelayMax, AnvilHeight, AnvilFallTime, AnvilGain;
+    internal static ConfigEntry<int> AnvilValueMin, AnvilValueMax;
+    internal static ConfigEntry<bool> AnvilLeaveLoot;
+    internal static ConfigEntry<float> RemoteInterpolationDelay;
+    internal static ConfigEntry<bool> RareEnabled;
+    internal static ConfigEntry<float> RareChance, RareVolume, RareFps;
+    internal static ConfigEntry<float> ScreamerChance, ReturnDelayMin, ReturnDelayMax, ReturnDuration, ScreamerVolume;
+    internal static ManualLogSource Log;
+    private readonly Harmony harmony = new(GUID);
+
+    private void Awake()
     {
-        private readonly List<Mesh> meshes = new List<Mesh>();
-        private readonly List<Renderer> hidden = new List<Renderer>();
-        private Transform anchor;
-        private GameObject visual;
+        Instance = this;
+        // Autosave is off while dozens of entries are bound so the file is not rewritten once per
+        // Bind; it is written once by Config.Save near the end and autosave is switched back on
+        // afterwards.
+        Config.SaveOnConfigSet = false;
 
-        internal static void Attach(DeadBodyInfo body)
-        {
-            // Attaching twice would flatten the already-hidden renderers again, so a second call
-            // does nothing.
-            if (body == null || body.GetComponent<FlatCardCorpse>() != null)
-            {
-                return;
-            }
-            body.gameObject.AddComponent<FlatCardCorpse>().Build(body);
-        }
+        // Migration runs before any Bind so renamed or moved keys are already in place when
+        // entries read their stored values; binding first would create fresh defaults and the old
+        // values would be lost.
+        ConfigMigration.Apply(Config);
+        // Log is assigned before ResourcePack and the layout step run, so anything they log
+        // through Plugin.Log has a logger.
+        Log = Logger;
+        ResourcePack.Initialize();
+        // Only builds whose version has more than three dot-separated parts count as test builds;
+        // "0.1.4" has three parts, so PrepareStable runs.
+        if (!IsTestBuild) ConfigLayout.PrepareStable(Config);
+        // One weight entry per variant name, so the weight array and MineVariants.Names always
+        // have the same length; variantDefaults must have at least that many values or the loop
+        // throws IndexOutOfRangeException.
+        VariantWeights = new ConfigEntry<float>[MineVariants.Names.Length];
+        // Defaults are relative weights, not percentages; each variant's chance is its weight
+        // divided by the sum of all weights. With these fifteen values the sum is 101, so the
+        // 37.75 entry is picked about 37% of the time and the 0.25 entry about 0.25%.
+        float[] variantDefaults = { 14f, 37.75f, 10f, 1f, 5f, 8f, 3f, 8f, 2f, 5f, 3f, 2f, 1f, 1f, 0.25f };
+        for (int i = 0; i < MineVariants.Names.Length; i++)
+            VariantWeights[i] = Config.Bind("Variants", MineVariants.Names[i].Replace(" ", "") + "Weight", variantDefaults[i],
+                new ConfigDescription(MineVariants.Descriptions[i] + " Relative spawn weight.", new AcceptableValueRange<float>(0f, 100f)));
+        AbductionSoundGain = Config.Bind("Abduction", "SoundGain", 1f, new ConfigDescription("Local: abduction laugh volume.", new AcceptableValueRange<float>(0f, 1f)));
+        LeviathanIndoors = Config.Bind("Leviathan", "AllowIndoors", true, "Host: allow the native emergence animation through indoor walls and ceilings.");
+        LeviathanDelay = Config.Bind("Leviathan", "WarningDelaySeconds", 1f, new ConfigDescription("Host: delay before native rumble/attack; the worm adds its own warning.", new AcceptableValueRange<float>(0f, 10f)));
+        LeviathanLifetime = Config.Bind("Leviathan", "MaxLifetimeSeconds", 35f, new ConfigDescription("Host: cleanup timeout for this single-attack worm.", new AcceptableValueRange<float>(10f, 120f)));
+        PickupEvasionChance = Config.Bind("PickupEvasion", "ChancePercent", 5f,
+            new ConfigDescription("Host: chance a mine dodges a pickup attempt.", new AcceptableValueRange<float>(0f, 100f)));
+        CardSpeed = Config.Bind("Cards", "ApproachSpeed", 3f, new ConfigDescription("Host: mine approach speed (metres/second).", new AcceptableValueRange<float>(0.5f, 15f)));
+        // Zero means there is no timeout at all, not an instant one.
+        CardTimeout = Config.Bind("Cards", "ChoiceTimeoutSeconds", 0f, new ConfigDescription("Host: optional harmless choice timeout; 0 waits until chosen or round ends.", new AcceptableValueRange<float>(0f, 120f)));
+        CardFeintChance = Config.Bind("Cards", "FalseGoodChancePercent", 33f, new ConfigDescription("Host: Ziro briefly pretends to be Rysu before burning away.", new AcceptableValueRange<float>(0f, 100f)));
+        // Allowed values are 0 to 6; 1 falls within the range and, per the description, also
+        // selects Thwomp.
+        CardPunishmentMode = Config.Bind("Cards", "TestPunishment", 0, new ConfigDescription("Host: 0=random; 2=launch, 3=Thwomp, 4=lightning, 5=countdown, 6=anvil. Retired slot1 also selects Thwomp.", new AcceptableValueRange<int>(0, 6)));
+        CardAllZiro = Config.Bind("Cards", "TestAllZiro", false, "Host: testing only; all four cards are Ziro. Disable for normal odds.");
+        // Zero turns the escape trigger off.
+        CardEscapeDistance = Config.Bind("Cards", "EscapeDistance", 8f, new ConfigDescription("Host: distance from an unanswered offer that triggers forced Ziro; 0 disables.", new AcceptableValueRange<float>(0f, 50f)));
+        CardEscapeRecall = Config.Bind("Cards", "EscapeRecallSeconds", 1.25f, new ConfigDescription("Host: time to pull the escaping player back.", new AcceptableValueRange<float>(0.3f, 4f)));
+        CardEscapeInterval = Config.Bind("Cards", "EscapeMineIntervalSeconds", 0.45f, new ConfigDescription("Host: interval between the eight clockwise mine appearances.", new AcceptableValueRange<float>(0.2f, 2f)));
+        CardEscapeRadius = Config.Bind("Cards", "EscapeRingRadius", 2.5f, new ConfigDescription("Host: surrounding mine radius; walls can shorten individual placements.", new AcceptableValueRange<float>(1.5f, 5f)));
+        CardEscapeHeight = Config.Bind("Cards", "EscapeGiantHeight", 5f, new ConfigDescription("Host: minimum outdoor giant height; indoors uses a lower close reveal.", new AcceptableValueRange<float>(3f, 8f)));
+        CardEscapeScale = Config.Bind("Cards", "EscapeGiantScale", 10f, new ConfigDescription("Host: giant mine model size multiplier.", new AcceptableValueRange<float>(4f, 20f)));
+        CardEscapeFx = Config.Bind("Cards", "EscapeGiantExplosionVisualScale", 50f, new ConfigDescription("Host: giant explosion FX scale; damage and range remain vanilla.", new AcceptableValueRange<float>(1f, 100f)));
+        CardEscapeHold = Config.Bind("Cards", "EscapeGiantHoldSeconds", 1.25f, new ConfigDescription("Host: pause to look at the giant before all nine detonate.", new AcceptableValueRange<float>(0.5f, 4f)));
+        CardEscapeReturnLook = Config.Bind("Cards", "EscapeReturnLookSeconds", 0.8f, new ConfigDescription("Host: time to return the camera from the eighth mine to the first.", new AcceptableValueRange<float>(0.3f, 3f)));
+        CardEscapeLookUp = Config.Bind("Cards", "EscapeLookUpSeconds", 1.6f, new ConfigDescription("Host: slow upward camera tilt toward the descending giant.", new AcceptableValueRange<float>(0.5f, 5f)));
+        CardEscapeApproach = Config.Bind("Cards", "EscapeGiantApproachSeconds", 2f, new ConfigDescription("Host: giant's final approach during the upward reveal.", new AcceptableValueRange<float>(0.5f, 6f)));
+        CardEscapeSky = Config.Bind("Cards", "EscapeGiantSkyHeight", 45f, new ConfigDescription("Host: initial giant altitude; always above its final framed position.", new AcceptableValueRange<float>(20f, 120f)));
+        CardEscapeDistanceScale = Config.Bind("Cards", "EscapeGiantDistanceMultiplier", 0.72f, new ConfigDescription("Host: final outdoor distance multiplier; lower brings the giant closer.", new AcceptableValueRange<float>(0.4f, 1.25f)));
+        CardEscapeInteriorDistance = Config.Bind("Cards", "EscapeGiantInteriorDistance", 3f, new ConfigDescription("Host: close indoor/ship reveal distance, shortened if a wall is closer.", new AcceptableValueRange<float>(1.5f, 6f)));
+        CardEscapeWarningPitch = Config.Bind("Cards", "EscapeGiantActivationPitch", 0.45f, new ConfigDescription("Host: lower pitch slows and deepens the activation sound; blast waits for it.", new AcceptableValueRange<float>(0.2f, 1f)));
+        CardEscapeBlastPitch = Config.Bind("Cards", "EscapeGiantDetonationPitch", 0.5f, new ConfigDescription("Host: lower pitch for the giant's explosion audio only.", new AcceptableValueRange<float>(0.2f, 1f)));
+        CardThwompHover = Config.Bind("Cards", "ThwompHoverSeconds", 0.6f, new ConfigDescription("Host: brief overhead pause before Thwomp drops.", new AcceptableValueRange<float>(0.1f, 5f)));
+        CardThwompFall = Config.Bind("Cards", "ThwompFallSeconds", 0.28f, new ConfigDescription("Host: fast accelerating drop duration.", new AcceptableValueRange<float>(0.1f, 2f)));
+        CardThwompHold = Config.Bind("Cards", "ThwompGroundSeconds", 2f, new ConfigDescription("Host: time on the ground before rising.", new AcceptableValueRange<float>(0.5f, 10f)));
+        CardThwompRise = Config.Bind("Cards", "ThwompRiseSeconds", 2f, new ConfigDescription("Host: slow return ascent duration.", new AcceptableValueRange<float>(0.5f, 10f)));
+        CardThwompHeight = Config.Bind("Cards", "ThwompDropHeight", 6f, new ConfigDescription("Host: overhead drop height in metres.", new AcceptableValueRange<float>(3f, 15f)));
+        CardThwompSize = Config.Bind("Cards", "ThwompSize", 3.2f, new ConfigDescription("Host: model height in metres.", new AcceptableValueRange<float>(2f, 6f)));
+        CardThwompGain = Config.Bind("Cards", "ThwompSoundVolume", 1f, new ConfigDescription("Local: supplied Thwomp sound volume.", new AcceptableValueRange<float>(0f, 3f)));
+        CardLaunchHeight = Config.Bind("Cards", "LaunchHeight", 45f, new ConfigDescription("Host: outdoor launch height in metres.", new AcceptableValueRange<float>(25f, 80f)));
+        CardScrap = Config.Bind("Cards", "ScrapValue", 30, new ConfigDescription("Host: value of the scrap reward.", new AcceptableValueRange<int>(0, 500)));
+        CardHeal = Config.Bind("Cards", "HealAmount", 20, new ConfigDescription("Host: health recovered by the healing card, capped at 100.", new AcceptableValueRange<int>(1, 100)));
+        AmbushWindVolume = Config.Bind("Ambush", "WindVolume", 0.5f, new ConfigDescription("Local: added wind volume relative to the audio preview; 0.5 is half.", new AcceptableValueRange<float>(0f, 1f)));
+        AmbushNearDistance = Config.Bind("Ambush", "NearImpactDistance", 120f, new ConfigDescription("Local: impact0/2/4 within this distance, impact1/3 farther away (metres).", new AcceptableValueRange<float>(10f, 500f)));
+        AmbushWarning = Config.Bind("Ambush", "WarningSeconds", 10f, new ConfigDescription("Host: refuge head start before the audio/animation sequence; impact follows that sequence.", new AcceptableValueRange<float>(8f, 60f)));
+        AmbushDiameter = Config.Bind("Ambush", "CometDiameter", 22f, new ConfigDescription("Host: final comet visual size in metres.", new AcceptableValueRange<float>(5f, 50f)));
+        AmbushSky = Config.Bind("Ambush", "SkyTintStrength", 0.3f, new ConfigDescription("Local: subtle crimson outdoor color grading, restored after the event.", new AcceptableValueRange<float>(0f, 1f)));
+        AmbushExplosionScale = Config.Bind("Ambush", "ExplosionScale", 20f, new ConfigDescription("Host: visual explosion scale; refuge rules determine deaths.", new AcceptableValueRange<float>(1f, 40f)));
+        AmbushVolume = Config.Bind("Ambush", "AudioVolume", 1f, new ConfigDescription("Local: comet and impact audio volume.", new AcceptableValueRange<float>(0f, 2f)));
+        AmbushCooldown = Config.Bind("Ambush", "CooldownSeconds", 90f, new ConfigDescription("Host: delay after impact; cooldown activations queue one event, active events merge.", new AcceptableValueRange<float>(0f, 600f)));
+        AmbushDeathDelay = Config.Bind("Ambush", "DeathDelaySeconds", 0.45f, new ConfigDescription("Host: visual delay before killing those exposed at impact; entering shelter afterwards does not save them.", new AcceptableValueRange<float>(0.1f, 2f)));
+        BeeDuration = Config.Bind("Bee", "DurationSeconds", 30f, new ConfigDescription("Host: pursuit duration, starting when bees spawn.", new AcceptableValueRange<float>(1f, 180f)));
+        BeeSpeed = Config.Bind("Bee", "SpeedMultiplier", 0.35f, new ConfigDescription("Host: bee movement speed; 0.5 = half normal speed.", new AcceptableValueRange<float>(0.1f, 2f)));
+        BeeAttachTime = Config.Bind("Bee", "AttachSeconds", 2.4f, new ConfigDescription("Host: time approaching the camera and rising above the head.", new AcceptableValueRange<float>(0.2f, 5f)));
+        BeeHoverTime = Config.Bind("Bee", "HoverSeconds", 2f, new ConfigDescription("Host: time the raised hive follows the player before falling.", new AcceptableValueRange<float>(0f, 10f)));
+        BeeDropTime = Config.Bind("Bee", "DropSeconds", 0.25f, new ConfigDescription("Host: fall duration onto the head.", new AcceptableValueRange<float>(0.1f, 2f)));
+        BeeSpawnDelay = Config.Bind("Bee", "SpawnDelaySeconds", 2f, new ConfigDescription("Host: delay after head impact before bees spawn.", new AcceptableValueRange<float>(0f, 30f)));
+        BeePopVolume = Config.Bind("Bee", "PopVolume", 1f, new ConfigDescription("Local: wet pop sound gain.", new AcceptableValueRange<float>(0f, 3f)));
+        BeeValueMin = Config.Bind("Bee", "HiveValueMin", 50, new ConfigDescription("Host: minimum hive scrap value.", new AcceptableValueRange<int>(0, 1000)));
+        // Min and max are separate entries with the same 0 to 1000 range; nothing here keeps min
+        // at or below max.
+        BeeValueMax = Config.Bind("Bee", "HiveValueMax", 150, new ConfigDescription("Host: maximum hive scrap value.", new AcceptableValueRange<int>(0, 1000)));
+        // Zero makes pickup instant. Every player should use the same value so hold times match
+        // across peers.
+        DisarmSeconds = Config.Bind("Disarm", "HoldSeconds", 2f, new ConfigDescription("Hold interaction to pick up a mine (except Mimics). 0 = instant. Use the same value on all players.", new AcceptableValueRange<float>(0f, 30f)));
+        TerminalFireworkEnabled = Config.Bind("TerminalFirework", "Enabled", true, "Host: random abduction while using the terminal; only while landed.");
+        TerminalRemoveBody = Config.Bind("TerminalFirework", "RemoveBody", false, "Host: set to false to allow ragdoll recovery.");
+        TerminalCheckInterval = Config.Bind("TerminalFirework", "CheckIntervalSeconds", 30f, new ConfigDescription("Host: seconds between terminal checks.", new AcceptableValueRange<float>(1f, 600f)));
+        TerminalChance = Config.Bind("TerminalFirework", "ChancePercent", 2f, new ConfigDescription("Host: capture chance per terminal check (%).", new AcceptableValueRange<float>(0f, 100f)));
+        TerminalDistance = Config.Bind("TerminalFirework", "OutsideDistance", 12f, new ConfigDescription("Straight travel from the fixed ship doorway toward outside.", new AcceptableValueRange<float>(2f, 60f)));
+        TerminalHeight = Config.Bind("TerminalFirework", "SkyHeight", 15f, new ConfigDescription("Rise above the outside waypoint before the firework.", new AcceptableValueRange<float>(5f, 100f)));
+        TerminalSpeed = Config.Bind("TerminalFirework", "TravelSpeed", 12f, new ConfigDescription("Host transport speed in metres per second.", new AcceptableValueRange<float>(1f, 50f)));
+        TerminalFxScale = Config.Bind("TerminalFirework", "EffectScale", 1f, new ConfigDescription("Local: firework scale; 1 = four x4 explosions.", new AcceptableValueRange<float>(0.25f, 3f)));
+        AbductionMinDistance = Config.Bind("Abduction", "MinDistance", 60f, new ConfigDescription("Host: minimum landing distance (metres).", new AcceptableValueRange<float>(5f, 500f)));
+        AbductionMaxDistance = Config.Bind("Abduction", "MaxDistance", 150f, new ConfigDescription("Host: maximum landing distance (metres).", new AcceptableValueRange<float>(5f, 1000f)));
+        AbductionHeight = Config.Bind("Abduction", "FloatHeight", 0.8f, new ConfigDescription("Host float height; obstacles may be crossed during the ride.", new AcceptableValueRange<float>(0.2f, 3f)));
+        AbductionSpeed = Config.Bind("Abduction", "TravelSpeed", 16f, new ConfigDescription("Host travel speed in metres per second.", new AcceptableValueRange<float>(1f, 25f)));
+        AbductionRise = Config.Bind("Abduction", "RiseSeconds", 1f, new ConfigDescription("Host rise duration.", new AcceptableValueRange<float>(0.2f, 5f)));
+        AbductionDescent = Config.Bind("Abduction", "DescentSeconds", 1.2f, new ConfigDescription("Host descent duration.", new AcceptableValueRange<float>(0.2f, 5f)));
+        AbductionHideVisor = Config.Bind("Abduction", "HideVisorDuringRide", true, "Local: hide visor during travel.");
 
-        private void Build(DeadBodyInfo body)
-        {
-            anchor = body.bodyParts != null && body.bodyParts.Length > 0 ? body.bodyParts[0].transform : body.transform;
-            visual = new GameObject("Obnelor.FlattenedCorpse");
-            visual.transform.position = anchor.position;
-            foreach (SkinnedMeshRenderer smr in body.GetComponentsInChildren<SkinnedMeshRenderer>(true))
-            {
-                if (smr.sharedMesh == null)
-                {
-                    continue;
-                }
-                Mesh source = new Mesh();
-                smr.BakeMesh(source);
-                Vector3[] vertices = source.vertices;
-                float lowest = float.MaxValue;
-                for (int i = 0; i < vertices.Length; i++)
-                {
-                    // Vertices moved into world space relative to the anchor so all parts share
-                    // one origin.
-                    vertices[i] = smr.transform.TransformPoint(vertices[i]) - anchor.position;
-                    lowest = Mathf.Min(lowest, vertices[i].y);
-                }
-                for (int i = 0; i < vertices.Length; i++)
-                {
-                    // Widened 1.8 times and squashed to a tenth of its height above the lowest
-                    // vertex, so the base stays at ground level.
-                    vertices[i] = new Vector3(vertices[i].x * 1.8f, lowest + (vertices[i].y - lowest) * 0.1f, vertices[i].z * 1.8f);
-                }
-                source.vertices = vertices;
-                source.RecalculateNormals();
-                source.RecalculateBounds();
-                meshes.Add(source);
-                GameObject part = new GameObject(smr.name);
-                part.transform.SetParent(visual.transform, false);
-                part.AddComponent<MeshFilter>().sharedMesh = source;
-                part.AddComponent<MeshRenderer>().sharedMaterials = smr.sharedMaterials;
-                hidden.Add(smr);
-                smr.forceRenderingOff = true;
-            }
-            // Reparented keeping world pose so the flat copy follows the body.
-            visual.transform.SetParent(anchor, true);
-        }
-
-        private void OnDestroy()
-        {
-            if (visual != null)
-            {
-                UnityEngine.Object.Destroy(visual);
-            }
-            foreach (Renderer renderer in hidden)
-            {
-                if (renderer != null)
-                {
-                    renderer.forceRenderingOff = false;
-                }
-            }
-            foreach (Mesh mesh in meshes)
-            {
-                if (mesh != null)
-                {
-                    UnityEngine.Object.Destroy(mesh);
-                }
-            }
-        }
+        Tp2VoiceGain = Config.Bind("RescueLandMine", "VoiceGain", 1f, new ConfigDescription("Local: voice gain.", new AcceptableValueRange<float>(0f, 10f)));
+        Tp2FlashGain = Config.Bind("RescueLandMine", "FlashGain", 1f, new ConfigDescription("Local flash audio gain.", new AcceptableValueRange<float>(0f, 10f)));
+        Tp2BellGain = Config.Bind("RescueLandMine", "BellGain", 1f, new ConfigDescription("Local moving bell gain.", new AcceptableValueRange<float>(0f, 10f)));
+        Tp2MelodyGain = Config.Bind("RescueLandMine", "MelodyGain", 1f, new ConfigDescription("Local moving melody gain.", new AcceptableValueRange<float>(0f, 10f)));
+        Tp2Height = Config.Bind("RescueLandMine", "FloatHeight", 1.2f, new ConfigDescription("Host float height; capped by headroom at origin and destination.", new AcceptableValueRange<float>(.1f, 2f)));
+        Tp2Descent = Config.Bind("RescueLandMine", "DescentSeconds", 2f, new ConfigDescription("Host descent duration.", new AcceptableValueRange<float>(.5f, 10f)));
+        Tp2VoiceAt = Config.Bind("RescueLandMine", "VoiceStartSeconds", 2.28f, new ConfigDescription("Host voice/frame start time.", new AcceptableValueRange<float>(0, 10)));
+        // Written as 4 - 0.1, so the default is 3.9 seconds, inside the allowed 1.6 to 15.
+        Tp2TeleportAt = Config.Bind("RescueLandMine", "TeleportSeconds", 4 - 0.1f, new ConfigDescription("Host teleport time.", new AcceptableValueRange<float>(1.6f, 15f)));
+        Tp2FrameTime = Config.Bind("RescueLandMine", "FrameSeconds", .5f, new ConfigDescription("Host time per frame.", new AcceptableValueRange<float>(.1f, 2f)));
+        Tp2Reward = Config.Bind("RescueLandMine", "SpawnReward", true, "Host: drop random scrap after landing.");
+        Tp2ValueMin = Config.Bind("RescueLandMine", "RewardValueMin", 90, new ConfigDescription("Host minimum reward value.", new AcceptableValueRange<int>(0, 1000)));
+        // The maximum is inclusive, so the defaults give a reward between 90 and 130 including
+        // both ends.
+        Tp2ValueMax = Config.Bind("RescueLandMine", "RewardValueMax", 130, new ConfigDescription("Host maximum reward value, inclusive.", new AcceptableValueRange<int>(0, 1000)));
+        TpPumaDespawn = Config.Bind("Teleport", "PumaDespawnOnTargetDeath", true, "Host: despawn this TP Puma when its original player dies or disconnects.");
+        TpPumaDespawnDelay = Config.Bind("Teleport", "PumaDespawnDelaySeconds", 2f, new ConfigDescription("Host delay after original target death or disconnect.", new AcceptableValueRange<float>(0f, 30f)));
+        TpPumaGroundAttack = Config.Bind("Teleport", "PumaGroundAttackWithoutTrees", true, "Host: use native ground attack when the map has no compatible Puma trees.");
+        TpPumaChance = Config.Bind("Teleport", "OutdoorPumaChancePercent", 5f, new ConfigDescription("Host chance of Feiopar facing the player after an exterior teleport.", new AcceptableValueRange<float>(0f, 100f)));
+        TpPumaDistance = Config.Bind("Teleport", "PumaSpawnDistance", 6f, new ConfigDescription("Host: preferred Puma distance (metres).", new AcceptableValueRange<float>(3f, 10f)));
+        TpPumaFacing = Config.Bind("Teleport", "PumaFacingSeconds", 0.75f, new ConfigDescription("Initial facing time before normal AI takes over. Host setting.", new AcceptableValueRange<float>(0f, 3f)));
+        BloomDelay = Config.Bind("Bloom", "TransformDelaySeconds", 3f, new ConfigDescription("Host delay between gas and transformation.", new AcceptableValueRange<float>(0.2f, 10f)));
+        BloomGasScale = Config.Bind("Bloom", "GasScale", 2f, new ConfigDescription("Gas size multiplier; host sends value to clients.", new AcceptableValueRange<float>(0.5f, 5f)));
+        BloomGasDuration = Config.Bind("Bloom", "GasDurationSeconds", 8f, new ConfigDescription("Gas lifetime cap; native fade animation still applies.", new AcceptableValueRange<float>(1f, 30f)));
+        BloomGasGain = Config.Bind("Bloom", "GasSoundGain", 1f, new ConfigDescription("Spore Lizard puff audio gain; host setting.", new AcceptableValueRange<float>(0f, 5f)));
+        BloomTargetRadius = Config.Bind("Bloom", "FallbackTargetRadius", 6f, new ConfigDescription("Host: target search radius if activator is unknown (metres).", new AcceptableValueRange<float>(0f, 15f)));
+        // When both disguise weights are zero, the description says the cash register is chosen,
+        // so an all-zero setting still yields a disguise.
+        MimicCashWeight = Config.Bind("Mimic", "CashRegisterWeight", 50f, new ConfigDescription("Host disguise weight; both zero selects cash register.", new AcceptableValueRange<float>(0f, 100f)));
+        MimicGoldWeight = Config.Bind("Mimic", "GoldBarWeight", 50f, new ConfigDescription("Host gold bar disguise weight.", new AcceptableValueRange<float>(0f, 100f)));
+        MimicInterval = Config.Bind("Mimic", "WarningIntervalMultiplier", 2f, new ConfigDescription("Idle beep and red light interval multiplier. Same CFG on all peers.", new AcceptableValueRange<float>(1f, 10f)));
+        MimicDelay = Config.Bind("Mimic", "RevealDelaySeconds", 1f, new ConfigDescription("Host delay after pickup before triggering native explosion animation.", new AcceptableValueRange<float>(0.1f, 5f)));
+        MimicScale = Config.Bind("Mimic", "DisguiseScale", 1f, new ConfigDescription("Disguise model scale. Local visual setting.", new AcceptableValueRange<float>(0.25f, 3f)));
+        MimicLightHeight = Config.Bind("Mimic", "WarningLightHeight", 0.6f, new ConfigDescription("Raise native warning lights above disguise, in world metres. Local visual setting.", new AcceptableValueRange<float>(0f, 2f)));
+        MimicExplosion = Config.Bind("Mimic", "ExplosionMultiplier", 1f, new ConfigDescription("Damage and explosion radius multiplier. Same CFG on all peers.", new AcceptableValueRange<float>(.25f, 10f)));
+        // Kept local because it is used only once below to resize the prefab's trigger colliders
+        // at load time.
+        var groundSize = Config.Bind("GroundTrigger", "SizeMultiplier", 2f, new ConfigDescription("Ground trigger width; 1 = vanilla. Same value on all players.", new AcceptableValueRange<float>(1f, 4f)));
+        // Capped at 0.25 seconds; 0 turns smoothing off.
+        RemoteInterpolationDelay = Config.Bind("NetworkVisuals", "InterpolationDelaySeconds", 0.1f, new ConfigDescription("Local: movement smoothing delay; 0 = disabled.", new AcceptableValueRange<float>(0f, .25f)));
+        AnvilDelayMin = AnvilSetting("DelayMinSeconds", 5, 0, 120);
+        // Both delay bounds accept 0 to 120 independently, so a file can hold a maximum below the
+        // minimum.
+        AnvilDelayMax = AnvilSetting("DelayMaxSeconds", 10, 0, 120);
+        AnvilHeight = AnvilSetting("FallHeight", 3, .5f, 10);
+        AnvilFallTime = AnvilSetting("FallDurationSeconds", .35f, .1f, 3);
+        AnvilGain = AnvilSetting("SoundGain", 1, 0, 10);
+        AnvilLeaveLoot = Config.Bind("Anvil", "LeaveLoot", true, "Leave sellable cash register after impact.");
+        AnvilValueMin = Config.Bind("Anvil", "ScrapValueMin", 100, new ConfigDescription("Cash register value minimum.", new AcceptableValueRange<int>(0, 1000)));
+        AnvilValueMax = Config.Bind("Anvil", "ScrapValueMax", 180, new ConfigDescription("Cash register value maximum.", new AcceptableValueRange<int>(0, 1000)));
+        RareEnabled = Config.Bind("RareScreamer", "Enabled", true, "Independent jumpscare chance on any mine detonation. Host setting.");
+        // The value is a percentage, so 0.1 means a 1 in 1000 chance per detonation.
+        RareChance = Config.Bind("RareScreamer", "ChancePercent", .1f, new ConfigDescription("Host: jumpscare chance (%); 0.1 = 1 in 1000.", new AcceptableValueRange<float>(0f, 100f)));
+        RareVolume = Config.Bind("RareScreamer", "SoundGain", 1f, new ConfigDescription("Local audio gain; 1 original.", new AcceptableValueRange<float>(0f, 10f)));
+        RareFps = Config.Bind("RareScreamer", "AnimationFPS", 24f, new ConfigDescription("Local animation speed, 14 frames total.", new AcceptableValueRange<float>(5f, 60f)));
+        TpInsideChance = Config.Bind("Teleport", "InsideChancePercent", 40f, new ConfigDescription("Chance of interior destination; otherwise exterior. Host setting.", new AcceptableValueRange<float>(0f, 100f)));
+        TpVolume = Config.Bind("Teleport", "SoundVolume", 1f, new ConfigDescription("Local: teleport sound gain.", new AcceptableValueRange<float>(0f, 10f)));
+        TimerBeepEnabled = Config.Bind("TimerAudio", "Enabled", true, "Local toggle for chase countdown beeps. Timing is controlled by host.");
+        TimerBeepVolume = Config.Bind("TimerAudio", "Volume", .8f, new ConfigDescription("Local timer beep volume.", new AcceptableValueRange<float>(0f, 1f)));
+        FollowEnabled = Config.Bind("Rebellion", "Enabled", true, "Enable chance of rebellion on confirmed grab. Host setting.");
+        FollowChance = Config.Bind("Rebellion", "RebellionChancePercent", 3f, new ConfigDescription("Host: rebellion chance per pickup (%).", new AcceptableValueRange<float>(0f, 100f)));
+        FollowSpeed = Config.Bind("Rebellion", "MinSpeed", 1.5f, new ConfigDescription("Initial chase speed in metres per second. Host setting.", new AcceptableValueRange<float>(0.2f, 40f)));
+        FollowMaxSpeed = Config.Bind("Rebellion", "MaxSpeed", 10f, new ConfigDescription("Final chase speed in metres per second. Host setting.", new AcceptableValueRange<float>(0.2f, 40f)));
+        FollowDuration = Config.Bind("Rebellion", "ExplosionAfterSeconds", 12f, new ConfigDescription("Host: seconds until chase explosion.", new AcceptableValueRange<float>(1f, 60f)));
+        ScreamerEnabled = Config.Bind("Screamer", "Enabled", true, "Enable surprise returns on Z throws. Host setting.");
+        ScreamerChance = ScreamerSetting("ReturnChancePercent", 3, 0, 100, "Chance per successful Z throw. Host setting.");
+        // Min and max return delays share the 0.2 to 3 range, but the config does not enforce min
+        // at or below max.
+        ReturnDelayMin = ScreamerSetting("ReturnDelayMinSeconds", .4f, .2f, 3, "Minimum normal flight time before returning. Host setting.");
+        ReturnDelayMax = ScreamerSetting("ReturnDelayMaxSeconds", 1.2f, .2f, 3, "Maximum normal flight time before returning. Host setting.");
+        ReturnDuration = ScreamerSetting("ReturnDurationSeconds", .1f, .04f, 1, "Time to rush toward the thrower's face. Collisions still apply. Host setting.");
+        ScreamerVolume = ScreamerSetting("SoundVolume", 3, 0, 10, "Local: return screamer gain (thrower only).");
+        CoreRadius = Config.Bind("DemonCore", "Radius", 20f, new ConfigDescription("Host: radiation radius (metres), ignores walls.", new AcceptableValueRange<float>(1f, 100f)));
+        CoreDuration = Config.Bind("DemonCore", "DurationSeconds", 15f, new ConfigDescription("Host: active duration (seconds).", new AcceptableValueRange<float>(1f, 120f)));
+        CoreMinDamage = Config.Bind("DemonCore", "MinDamagePerSecond", 5f, new ConfigDescription("Host: damage at the outer edge.", new AcceptableValueRange<float>(0f, 100f)));
+        CoreMaxDamage = Config.Bind("DemonCore", "MaxDamagePerSecond", 25f, new ConfigDescription("Host: damage near the core.", new AcceptableValueRange<float>(0f, 200f)));
+        CoreLight = Config.Bind("DemonCore", "LightIntensity", 400f, new ConfigDescription("Local: blue light strength; HDRP environment light uses 30 candela per unit.", new AcceptableValueRange<float>(0f, 2000f)));
+        CoreNoise = Config.Bind("DemonCore", "NoiseOpacity", .6f, new ConfigDescription("Local: maximum screen noise opacity.", new AcceptableValueRange<float>(0f, .85f)));
+        CoreNoiseRamp = Config.Bind("DemonCore", "NoiseRampSeconds", 4f, new ConfigDescription("Local: exposure time to full noise.", new AcceptableValueRange<float>(.1f, 20f)));
+        CoreHum = Config.Bind("DemonCore", "HumVolume", 1f, new ConfigDescription("Local: microwave hum volume.", new AcceptableValueRange<float>(0f, 1f)));
+        EnableThrow = Config.Bind("Frisbee", "Enabled", true, "Enable Z throws. Host settings control throws and probabilities.");
+        ThrowSpeed = FloatSetting("ThrowSpeed", 12f, 1f, 40f, "Forward speed in metres per second.");
+        UpwardBoost = FloatSetting("UpwardBoost", 3f, 0f, 15f, "Added vertical velocity.");
+        Gravity = FloatSetting("Gravity", 8f, 1f, 30f, "Downward acceleration during flight.");
+        SpinSpeed = FloatSetting("SpinDegreesPerSecond", 720f, 0f, 3000f, "Visual spin.");
+        CastRadius = FloatSetting("CollisionRadius", .18f, .05f, .6f, "Radius for swept collision detection.");
+        MisfirePercent = FloatSetting("MisfirePercent", 2f, 0f, 100f, "Chance Z detonates in your hand instead of throwing.");
+        // The three impact chances split surfaces by angle: floor 0 to 15 degrees, slope 15 to 70,
+        // wall 70 to 90.
+        SlopePercent = FloatSetting("SlopeExplosionPercent", 10f, 0f, 100f, "Chance of explosion on a slope between 15 and 70 degrees.");
+        FloorPercent = FloatSetting("FloorExplosionPercent", 0f, 0f, 100f, "Floor impact explosion chance (0-15 degrees).");
+        WallPercent = FloatSetting("WallExplosionPercent", 100f, 0f, 100f, "Wall impact explosion chance (70-90 degrees).");
+        // The asset bundle is expected in ResourcePack.Directory; failing here stops Awake before
+        // any item or patch is registered.
+        var bundle = AssetBundle.LoadFromFile(Path.Combine(ResourcePack.Directory, "LorsaLio.assets"));
+        if (bundle == null) throw new InvalidOperationException("Cannot load LorsaLio.assets next to LorsaLio.dll");
+        customMineData = bundle.LoadAsset<Item>("Assets/CustomLandmine.asset");
+        // Both the item asset and its spawn prefab are required, because the component setup and
+        // the network and shop registration below all work on spawnPrefab.
+        if (customMineData == null || customMineData.spawnPrefab == null) throw new InvalidOperationException("CustomLandmine.asset or spawnPrefab is missing");
+        customMineData.itemName = "LandMine";
+        customMineData.toolTips = new[]{"Detonate : [LMB]", "Throw : [Z]" };
+        // The CustomMine component is added to the shared prefab, so every spawned copy carries
+        // it; its scrap value is zero so the shop item itself carries no sell value.
+        GrabbableObject custom = customMineData.spawnPrefab.AddComponent<CustomMine>();
+        custom.grabbable = true; custom.grabbableToEnemies = true; custom.itemProperties = customMineData; custom.SetScrapValue(0);
+        // The search includes inactive children so the Landmine component is still found when its
+        // object is disabled in the prefab.
+        var data = customMineData.spawnPrefab.GetComponentInChildren<Landmine>(true);
+        if (data == null) throw new InvalidOperationException("Landmine activation component missing");
+        // Stops the mine audio from playing on its own when a copy is instantiated.
+        if (data.mineAudio != null) data.mineAudio.playOnAwake = false;
+        // Only trigger box colliders are widened, and only along X and Y; Z keeps its original
+        // size. With the default multiplier of 2 a 0.5 by 0.5 trigger becomes 1 by 1. The value is
+        // read once here, so a change takes effect only on the next launch, and every peer needs
+        // the same value for the trigger areas to match.
+        foreach (var sensor in data.GetComponents<BoxCollider>()) if (sensor.isTrigger) { Vector3 s = sensor.size; sensor.size = new Vector3(s.x * groundSize.Value, s.y * groundSize.Value, s.z); }
+        // The prefab must be registered with the network before it is stored and sold, so that
+        // instances spawned by the host exist on clients.
+        Utilities.FixMixerGroups(customMineData.spawnPrefab); NetworkPrefabs.RegisterNetworkPrefab(customMineData.spawnPrefab); customMinePrefab = customMineData.spawnPrefab;
+        var shop = ScriptableObject.CreateInstance<TerminalNode>(); shop.clearPreviousText = true; shop.displayText = "An explosive land mine";
+        // Sold in the shop for 135 credits; the two null arguments leave the purchase and info
+        // nodes at the library's defaults.
+        Items.RegisterShopItem(customMineData, null, null, shop, 135);
+        harmony.PatchAll(typeof(Patches.LandminePatch)); harmony.PatchAll(typeof(Patches.PlayerControllerBPatch));
+        // ThrowRunner is created before any coroutine starts, because every sound and asset loader
+        // runs as a coroutine on its Instance. The loaders run asynchronously, so their assets may
+        // still be loading after Awake returns. Harmony patches applied after the loaders do not
+        // wait for them to finish.
+        ThrowRunner.Create(); ThrowRunner.Instance.StartCoroutine(ScreamerAudio.Load()); ThrowRunner.Instance.StartCoroutine(AmbushAudio.Load()); ThrowRunner.Instance.StartCoroutine(CardThwomp.LoadSound()); ThrowRunner.Instance.StartCoroutine(CardAudio.Load()); ThrowRunner.Instance.StartCoroutine(ParrySystem.Load()); ThrowRunner.Instance.StartCoroutine(CoinEffects.Load()); ThrowRunner.Instance.StartCoroutine(TsundereMine.Load()); ThrowRunner.Instance.StartCoroutine(AbductionAudio.Load()); ThrowRunner.Instance.StartCoroutine(BeeMine.LoadAudio()); ThrowRunner.Instance.StartCoroutine(TpMine.LoadAudio()); ThrowRunner.Instance.StartCoroutine(RareScreamer.Load()); ThrowRunner.Instance.StartCoroutine(AnvilMine.LoadAudio()); ThrowRunner.Instance.StartCoroutine(Tp2Mine.Load()); harmony.PatchAll(typeof(Tp2Controls)); harmony.PatchAll(typeof(Patches.RescueProtection)); harmony.PatchAll(typeof(Patches.RescueDeathPermission)); harmony.PatchAll(typeof(CardEscapeControls)); harmony.PatchAll(typeof(AbductionMovement)); harmony.PatchAll(typeof(BeeControls)); harmony.PatchAll(typeof(ConfigLayout)); harmony.PatchAll(typeof(LeviathanMineControls));
+        // All entries are bound by this point, so a single save writes every new key with its
+        // default and description.
+        Config.Save();
+        Config.SaveOnConfigSet = true;
+        // The logged version is a literal, not VERSION, so it must be edited by hand whenever
+        // VERSION changes.
+        Logger.LogInfo($"{NAME} 0.1.4 loaded. Based on LootableLandmines by Ixvara; original MIT license retained.");
     }
 
     /// <summary>
-    /// A falling block that hovers over the target, drops, rests and rises, timed from a shared
-    /// server-time start so all peers animate in step; keyed by seed in a static table.
+    /// Every anvil entry goes into the "Anvil" section with a fixed description per key; a key not
+    /// listed falls back to a generic host description. The config range does not enforce
+    /// DelayMaxSeconds being at least DelayMinSeconds, since each entry is range-checked only on
+    /// its own.
     /// </summary>
-    internal sealed class CardThwomp : MonoBehaviour
+    private ConfigEntry<float> AnvilSetting(string key, float value, float min, float max) =>
+        Config.Bind("Anvil", key, value, new ConfigDescription(key switch { "DelayMinSeconds" => "Host: minimum seconds before the cash register falls.", "DelayMaxSeconds" => "Host: maximum delay in seconds, at least DelayMinSeconds.", "FallHeight" => "Host: drop height (metres).", "FallDurationSeconds" => "Host: drop duration (seconds).", "SoundGain" => "Local: cash register sound gain.", _ => "Host: Anvil setting." }, new AcceptableValueRange<float>(min, max)));
+
+    /// <summary>
+    /// All screamer entries share the "Screamer" section; the caller supplies the full description,
+    /// including its host or local prefix.
+    /// </summary>
+    private ConfigEntry<float> ScreamerSetting(string key, float value, float min, float max, string description) =>
+        Config.Bind("Screamer", key, value, new ConfigDescription(description, new AcceptableValueRange<float>(min, max)));
+
+    /// <summary>
+    /// Every throw entry goes into the "Frisbee" section. Only SpinDegreesPerSecond is labelled
+    /// local, since it affects visuals only; all other entries are labelled host.
+    /// </summary>
+    private ConfigEntry<float> FloatSetting(string key, float value, float min, float max, string description)
     {
-        internal struct Settings
-        {
-            internal double Start;
-            internal float Hover;
-            internal float Fall;
-            internal float Hold;
-            internal float Rise;
-            internal float Height;
-            internal float Size;
-
-            internal static Settings Current
-            {
-                // Start is 0.2 seconds ahead to give the settings time to reach clients before the
-                // hover begins.
-                get { return new Settings { Start = Now + 0.2d, Hover = Plugin.CardThwompHover.Value, Fall = Plugin.CardThwompFall.Value, Hold = Plugin.CardThwompHold.Value, Rise = Plugin.CardThwompRise.Value, Height = Plugin.CardThwompHeight.Value, Size = Plugin.CardThwompSize.Value }; }
-            }
-
-            /// <summary>
-            /// Field order here must match Read exactly, or values shift into the wrong fields.
-            /// </summary>
-            internal void Write(ref FastBufferWriter writer)
-            {
-                writer.WriteValueSafe(ref Start); writer.WriteValueSafe(ref Hover); writer.WriteValueSafe(ref Fall); writer.WriteValueSafe(ref Hold); writer.WriteValueSafe(ref Rise); writer.WriteValueSafe(ref Height); writer.WriteValueSafe(ref Size);
-            }
-
-            internal static Settings Read(ref FastBufferReader reader)
-            {
-                Settings result = new Settings();
-                reader.ReadValueSafe(out result.Start); reader.ReadValueSafe(out result.Hover); reader.ReadValueSafe(out result.Fall); reader.ReadValueSafe(out result.Hold); reader.ReadValueSafe(out result.Rise); reader.ReadValueSafe(out result.Height); reader.ReadValueSafe(out result.Size);
-                return result;
-            }
-        }
-
-        private static readonly List<Mesh> meshes = new List<Mesh>();
-        private static readonly List<Material> materials = new List<Material>();
-        private static readonly Dictionary<int, CardThwomp> active = new Dictionary<int, CardThwomp>();
-        private static AudioClip sound;
-        private Settings settings;
-        private PlayerControllerB target;
-        private int seed;
-        private Vector3 ground;
-        private bool locked;
-        private bool impact;
-        private bool voiced;
-        /// <summary>
-        /// Server time keeps peers synchronised; realtime is only a fallback without a network
-        /// manager.
-        /// </summary>
-        private static double Now => NetworkManager.Singleton != null ? NetworkManager.Singleton.ServerTime.Time : Time.realtimeSinceStartup;
-
-        internal static IEnumerator LoadSound()
-        {
-            string file = Path.Combine(ResourcePack.Directory, "thwomp", "thwomp.mp3");
-            // Plus signs in the path are escaped because a URL would read them as spaces.
-            using (UnityEngine.Networking.UnityWebRequest request = UnityEngine.Networking.UnityWebRequestMultimedia.GetAudioClip(new Uri(file).AbsoluteUri.Replace("+", "%2B"), AudioType.MPEG))
-            {
-                yield return request.SendWebRequest();
-                if (request.result == UnityEngine.Networking.UnityWebRequest.Result.Success)
-                {
-                    sound = UnityEngine.Networking.DownloadHandlerAudioClip.GetContent(request);
-                }
-                else
-                {
-                    Plugin.Log.LogError("[Thwomp] Cannot load supplied MP3: " + request.error);
-                }
-            }
-        }
-
-        /// <summary>
-        /// Loads once and caches meshes and materials for every block; partial results are
-        /// destroyed on any failure, so the cache is either complete or empty.
-        /// </summary>
-        private static void LoadModel()
-        {
-            if (meshes.Count > 0)
-            {
-                return;
-            }
-            List<Mesh> localMeshes = new List<Mesh>();
-            List<Material> localMaterials = new List<Material>();
-            List<Texture2D> localTextures = new List<Texture2D>();
-            try
-            {
-            using (BinaryReader reader = new BinaryReader(File.OpenRead(Path.Combine(ResourcePack.Directory, "thwomp", "model.bin"))))
-            {
-                if (reader.ReadUInt32() != 0x31485452u)
-                {
-                    throw new InvalidDataException("Thwomp mesh header");
-                }
-                int count = reader.ReadInt32();
-                if (count < 1 || count > 16)
-                {
-                    throw new InvalidDataException("Thwomp material count");
-                }
-                for (int part = 0; part < count; part++)
-                {
-                    string texture = reader.ReadString();
-                    int vertexCount = reader.ReadInt32();
-                    // Each part is a flat triangle list, so the count must divide by 3 and stay
-                    // under the 16-bit index limit; the texture name must be a bare file name so
-                    // it cannot point outside the resource folder.
-                    if (vertexCount < 3 || vertexCount > 65000 || vertexCount % 3 != 0 || Path.GetFileName(texture) != texture)
-                    {
-                        throw new InvalidDataException("Thwomp mesh count/path");
-                    }
-                    Vector3[] vertices = new Vector3[vertexCount];
-                    Vector2[] uvs = new Vector2[vertexCount];
-                    int[] triangles = new int[vertexCount];
-                    for (int i = 0; i < vertexCount; i++)
-                    {
-                        vertices[i] = new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
-                        uvs[i] = new Vector2(reader.ReadSingle(), reader.ReadSingle());
-                        triangles[i] = i;
-                    }
-                    Mesh mesh = new Mesh { name = "Thwomp.Part" + part };
-                    mesh.vertices = vertices;
-                    mesh.uv = uvs;
-                    mesh.triangles = triangles;
-                    mesh.RecalculateNormals();
-                    mesh.RecalculateBounds();
-                    localMeshes.Add(mesh);
-                    Texture2D tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-                    localTextures.Add(tex);
-                    if (!ImageConversion.LoadImage(tex, File.ReadAllBytes(Path.Combine(ResourcePack.Directory, "thwomp", texture)), true))
-                    {
-                        throw new InvalidDataException(texture);
-                    }
-                    tex.filterMode = FilterMode.Point;
-                    tex.wrapMode = TextureWrapMode.Repeat;
-                    Material material = new Material(Shader.Find("HDRP/Lit") ?? Shader.Find("HDRP/Unlit") ?? Shader.Find("Unlit/Texture"));
-                    localMaterials.Add(material);
-                    if (material.HasProperty("_BaseColorMap"))
-                    {
-                        material.SetTexture("_BaseColorMap", tex);
-                        material.SetColor("_BaseColor", Color.white);
-                        material.SetFloat("_Smoothness", 0.15f);
-                    }
-                    else if (material.HasProperty("_UnlitColorMap"))
-                    {
-                        material.SetTexture("_UnlitColorMap", tex);
-                        material.SetColor("_UnlitColor", Color.white);
-                    }
-                    else
-                    {
-                        material.mainTexture = tex;
-                    }
-                    // Culling is disabled so faces with either winding are drawn.
-                    if (material.HasProperty("_CullMode")) material.SetFloat("_CullMode", 0f);
-                }
-            }
-            meshes.AddRange(localMeshes);
-            materials.AddRange(localMaterials);
-            Plugin.Log.LogInfo("[Thwomp] Supplied OBJ mesh/textures loaded (44 triangles).");
-            }
-            catch
-            {
-                foreach (Mesh mesh in localMeshes) UnityEngine.Object.Destroy(mesh);
-                foreach (Material material in localMaterials) UnityEngine.Object.Destroy(material);
-                foreach (Texture2D texture in localTextures) UnityEngine.Object.Destroy(texture);
-                throw;
-            }
-        }
-
-        internal static void Begin(ulong playerId, int seed, Vector3 point, Settings settings)
-        {
-            // A seed already in use means this block exists, so duplicate requests are ignored.
-            if (active.ContainsKey(seed))
-            {
-                return;
-            }
-            try
-            {
-            LoadModel();
-            GameObject root = new GameObject("Obnelor.Thwomp");
-            CardThwomp component = root.AddComponent<CardThwomp>();
-            component.seed = seed;
-            component.settings = settings;
-            component.target = Tp2Mine.Player(playerId);
-            component.ground = Ground(point);
-            root.transform.position = component.ground + Vector3.up * settings.Height;
-            root.transform.rotation = Quaternion.Euler(0f, component.target != null ? component.target.transform.eulerAngles.y + 180f : 0f, 0f);
-            root.transform.localScale = Vector3.one * settings.Size;
-            for (int i = 0; i < meshes.Count; i++)
-            {
-                GameObject part = new GameObject("Thwomp.Part" + i);
-                part.transform.SetParent(root.transform, false);
-                part.AddComponent<MeshFilter>().sharedMesh = meshes[i];
-                part.AddComponent<MeshRenderer>().sharedMaterial = materials[i];
-            }
-            active.Add(seed, component);
-            }
-            catch (Exception e)
-            {
-                Plugin.Log.LogError("[Thwomp] Cannot create model: " + e);
-            }
-        }
-
-        private static Vector3 Ground(Vector3 point)
-        {
-            // Starts 0.5 above the point so a point slightly under the floor still hits it;
-            // without a hit within 20 units the point is used as given.
-            if (Physics.Raycast(point + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit, 20f, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
-            {
-                return hit.point;
-            }
-            return point;
-        }
-
-        /// <summary>
-        /// Clients accept the server's drop spot so they all fall onto the same place.
-        /// </summary>
-        internal static void LockDrop(int seed, Vector3 point)
-        {
-            CardThwomp thwomp;
-            if (active.TryGetValue(seed, out thwomp))
-            {
-                thwomp.ground = point;
-                thwomp.locked = true;
-            }
-        }
-
-        internal static void ApplyImpact(int seed, Vector3 point, ulong[] victims)
-        {
-            CardThwomp thwomp;
-            if (active.TryGetValue(seed, out thwomp))
-            {
-                thwomp.ground = point;
-                thwomp.impact = true;
-                thwomp.transform.position = point;
-                if (!thwomp.voiced)
-                {
-                    thwomp.Voice(point);
-                }
-            }
-            // Victims are killed even if this peer has no block for the seed.
-            foreach (ulong id in victims)
-            {
-                PlayerControllerB player = Tp2Mine.Player(id);
-                if (player != null)
-                {
-                    CardPunishments.Kill(player, CauseOfDeath.Crushing, Vector3.down * 3f);
-                    ThrowRunner.Instance.StartCoroutine(Flatten(player));
-                }
-            }
-        }
-
-        /// <summary>
-        /// Waits up to 5 seconds for the body to spawn, plus one frame for its setup, before
-        /// flattening.
-        /// </summary>
-        private static IEnumerator Flatten(PlayerControllerB player)
-        {
-            float until = Time.realtimeSinceStartup + 5f;
-            while (CardPunishments.InRound && player != null && player.deadBody == null && Time.realtimeSinceStartup < until)
-            {
-                yield return null;
-            }
-            yield return null;
-            if (CardPunishments.InRound && player != null && player.deadBody != null)
-            {
-                FlatCardCorpse.Attach(player.deadBody);
-            }
-        }
-
-        private void Voice(Vector3 point)
-        {
-            voiced = true;
-            if (sound == null)
-            {
-                return;
-            }
-            GameObject root = new GameObject("Thwomp.ImpactSound") { transform = { position = point } };
-            AudioSource audio = root.AddComponent<AudioSource>();
-            audio.spatialBlend = 1f;
-            audio.spatialize = false;
-            audio.minDistance = 3f;
-            audio.maxDistance = 45f;
-            audio.rolloffMode = AudioRolloffMode.Linear;
-            Landmine m = Plugin.customMinePrefab.GetComponentInChildren<Landmine>(true);
-            if (m != null && m.mineAudio != null)
-            {
-                audio.outputAudioMixerGroup = m.mineAudio.outputAudioMixerGroup;
-            }
-            audio.PlayOneShot(sound, Plugin.CardThwompGain.Value);
-            UnityEngine.Object.Destroy(root, sound.length + 0.2f);
-        }
-
-        private void Update()
-        {
-            if (!CardPunishments.InRound)
-            {
-                UnityEngine.Object.Destroy(gameObject);
-                return;
-            }
-            // Phases: hover, fall, hold, rise, each from the shared start.
-            double age = Now - settings.Start;
-            if (age < settings.Hover)
-            {
-                // During hover the block follows the target's ground position.
-                if (target != null && !target.isPlayerDead)
-                {
-                    ground = Ground(target.transform.position);
-                }
-                transform.position = ground + Vector3.up * settings.Height;
-                return;
-            }
-            // Locks the drop spot once; only the server broadcasts it.
-            if (!locked)
-            {
-                locked = true;
-                if (NetworkManager.Singleton.IsServer)
-                {
-                    CardMine.SendThwompDrop(seed, ground);
-                }
-            }
-            if (age < settings.Hover + settings.Fall)
-            {
-                float t = Mathf.Clamp01((float)(age - settings.Hover) / settings.Fall);
-                // Quadratic ease so the block accelerates as it falls.
-                transform.position = ground + Vector3.up * settings.Height * (1f - t * t);
-                return;
-            }
-            if (!impact && NetworkManager.Singleton.IsServer)
-            {
-                impact = true;
-                // Only the server decides the hit and sends it out; the last value is a crush
-                // radius from half the scaled block size plus 0.3.
-                CardMine.SendThwompImpact(seed, ground, transform.rotation, settings.Size * 0.948485f * 0.5f + 0.3f);
-            }
-            double holdEnd = settings.Hover + settings.Fall + settings.Hold;
-            if (age < holdEnd)
-            {
-                transform.position = ground;
-                return;
-            }
-            float rise = Mathf.Clamp01((float)(age - holdEnd) / settings.Rise);
-            transform.position = ground + Vector3.up * settings.Height * Mathf.SmoothStep(0f, 1f, rise);
-            // Removes itself once fully risen.
-            if (rise >= 1f)
-            {
-                UnityEngine.Object.Destroy(gameObject);
-            }
-        }
-
-        private void OnDestroy()
-        {
-            CardThwomp thwomp;
-            // Only removes the table entry if it still points at this block.
-            if (active.TryGetValue(seed, out thwomp) && thwomp == this)
-            {
-                active.Remove(seed);
-            }
-        }
+        description = (key is "SpinDegreesPerSecond" ? "Local visual: " : "Host: ") + description;
+        return Config.Bind("Frisbee", key, value, new ConfigDescription(description, new AcceptableValueRange<float>(min, max)));
     }
 }
