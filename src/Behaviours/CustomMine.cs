@@ -256,13 +256,13 @@ namespace LorsaLio.Behaviours
                 // other than the thrower is chosen, using squared distance to avoid square roots.
                 if (cached != null && cached.isPlayerControlled && !cached.isPlayerDead && cached.actualClientId != thrower) return cached;
                 GameNetcodeStuff.PlayerControllerB nearest = null;
-                float distance = float.PositiveInfinity;
+                float nearestSqrDistance = float.PositiveInfinity;
                 if (StartOfRound.Instance != null)
                     foreach (GameNetcodeStuff.PlayerControllerB player in StartOfRound.Instance.allPlayerScripts)
                     {
                         if (player == null || !player.isPlayerControlled || player.isPlayerDead || player.actualClientId == thrower) continue;
-                        float value = (player.transform.position - flightPosition).sqrMagnitude;
-                        if (value < distance) { distance = value; nearest = player; }
+                        float sqrDistance = (player.transform.position - flightPosition).sqrMagnitude;
+                        if (sqrDistance < nearestSqrDistance) { nearestSqrDistance = sqrDistance; nearest = player; }
                     }
                 scatterVictim = nearest == null ? ulong.MaxValue : nearest.actualClientId;
                 return nearest;
