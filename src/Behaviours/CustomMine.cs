@@ -579,10 +579,10 @@ namespace LorsaLio.Behaviours
             // inside. A sphere cast starting inside a collider does not report that collider.
             Collider[] contacts = Physics.OverlapSphere(flightPosition, castRadius, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Collide);
             bool launcherContact = false;
-            foreach (Collider launcher in contacts)
+            foreach (Collider contact in contacts)
             {
-                GameNetcodeStuff.PlayerControllerB owner = launcher.GetComponentInParent<GameNetcodeStuff.PlayerControllerB>();
-                if (owner != null && owner.actualClientId == thrower && IsPlayerBody(launcher, owner)) launcherContact = true;
+                GameNetcodeStuff.PlayerControllerB owner = contact.GetComponentInParent<GameNetcodeStuff.PlayerControllerB>();
+                if (owner != null && owner.actualClientId == thrower && IsPlayerBody(contact, owner)) launcherContact = true;
             }
             // The thrower becomes a valid target only after 0.2 s of flight and once the mine no
             // longer overlaps the thrower's body. This stops a throw from detonating on the hand
