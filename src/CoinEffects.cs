@@ -359,7 +359,7 @@ namespace LorsaLio
             mine.SilenceForCoin();
             // Scales relative to the prefab's world scale, so the result does not compound if this
             // runs again on an already-shrunk mine.
-            mine.transform.localScale = Plugin.customMinePrefab.transform.lossyScale * 0.12f;
+            mine.transform.localScale = Plugin.customMinePrefab.transform.lossyScale * CoinPlan.VisualScale;
             foreach (var collider in mine.GetComponentsInChildren<Collider>(true))
                 collider.enabled = false;
             foreach (var landmine in mine.GetComponentsInChildren<Landmine>(true))
