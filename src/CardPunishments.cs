@@ -157,12 +157,12 @@ namespace LorsaLio
             {
                 float angle = (float)(random.NextDouble() * Math.PI * 2.0);
                 Vector3 candidate = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
-                if (Physics.SphereCast(origin, 0.25f, candidate, out RaycastHit input, 35f, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore) && Mathf.Abs(input.normal.y) < 0.5f)
+                if (Physics.SphereCast(origin, 0.25f, candidate, out RaycastHit wall, 35f, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore) && Mathf.Abs(wall.normal.y) < 0.5f)
                 {
                     // Walls farther than 1 unit score 100 minus distance, so the nearest usable
                     // wall wins; walls within 1 unit score negative and are chosen only if nothing
                     // else is found. With no hit the direction stays forward.
-                    float value = input.distance > 1f ? 100f - input.distance : -input.distance;
+                    float value = wall.distance > 1f ? 100f - wall.distance : -wall.distance;
                     if (value > score)
                     {
                         score = value;
