@@ -288,15 +288,15 @@ public class Plugin : BaseUnityPlugin
         custom.grabbable = true; custom.grabbableToEnemies = true; custom.itemProperties = customMineData; custom.SetScrapValue(0);
         // The search includes inactive children so the Landmine component is still found when its
         // object is disabled in the prefab.
-        var data = customMineData.spawnPrefab.GetComponentInChildren<Landmine>(true);
-        if (data == null) throw new InvalidOperationException("Landmine activation component missing");
+        var landmine = customMineData.spawnPrefab.GetComponentInChildren<Landmine>(true);
+        if (landmine == null) throw new InvalidOperationException("Landmine activation component missing");
         // Stops the mine audio from playing on its own when a copy is instantiated.
-        if (data.mineAudio != null) data.mineAudio.playOnAwake = false;
+        if (landmine.mineAudio != null) landmine.mineAudio.playOnAwake = false;
         // Only trigger box colliders are widened, and only along X and Y; Z keeps its original
         // size. With the default multiplier of 2 a 0.5 by 0.5 trigger becomes 1 by 1. The value is
         // read once here, so a change takes effect only on the next launch, and every peer needs
         // the same value for the trigger areas to match.
-        foreach (var sensor in data.GetComponents<BoxCollider>()) if (sensor.isTrigger) { Vector3 s = sensor.size; sensor.size = new Vector3(s.x * groundSize.Value, s.y * groundSize.Value, s.z); }
+        foreach (var sensor in landmine.GetComponents<BoxCollider>()) if (sensor.isTrigger) { Vector3 s = sensor.size; sensor.size = new Vector3(s.x * groundSize.Value, s.y * groundSize.Value, s.z); }
         // The prefab must be registered with the network before it is stored and sold, so that
         // instances spawned by the host exist on clients.
         Utilities.FixMixerGroups(customMineData.spawnPrefab); NetworkPrefabs.RegisterNetworkPrefab(customMineData.spawnPrefab); customMinePrefab = customMineData.spawnPrefab;
