@@ -171,9 +171,9 @@ namespace LorsaLio
         {
             NetworkManager network = NetworkManager.Singleton;
             if (network == null || network.SpawnManager == null ||
-                !network.SpawnManager.SpawnedObjects.TryGetValue(id, out NetworkObject redObject))
+                !network.SpawnManager.SpawnedObjects.TryGetValue(id, out NetworkObject networkObject))
                 return null;
-            EnemyAI enemy = redObject.GetComponent<EnemyAI>();
+            EnemyAI enemy = networkObject.GetComponent<EnemyAI>();
             return enemy != null && enemy.isEnemyDead ? null : enemy;
         }
 
@@ -569,15 +569,15 @@ namespace LorsaLio
                 yield break;
 
             NetworkObjectReference reference = RoundManager.Instance.SpawnEnemyGameObject(position, 0f, -1, type);
-            if (!reference.TryGet(out NetworkObject redObject) || redObject == null)
+            if (!reference.TryGet(out NetworkObject networkObject) || networkObject == null)
             {
                 Fallback(mineId, origin);
                 yield break;
             }
-            SandWormAI worm = redObject.GetComponent<SandWormAI>();
+            SandWormAI worm = networkObject.GetComponent<SandWormAI>();
             if (worm == null)
             {
-                redObject.Despawn();
+                networkObject.Despawn();
                 Fallback(mineId, origin);
                 yield break;
             }
