@@ -452,8 +452,8 @@ internal static class AbductionMovement {
     /// </summary>
     private static CollisionFlags Move(CharacterController controller, Vector3 delta) {
         var ride = controller.GetComponent<AbductionRide>();
-        var strictRide = controller.GetComponent<CardEscapeSequence>();
-        if (ride != null && ride.Active || strictRide != null && strictRide.Active) {
+        var escape = controller.GetComponent<CardEscapeSequence>();
+        if (ride != null && ride.Active || escape != null && escape.Active) {
             return 0;
         }
         return controller.Move(delta);
