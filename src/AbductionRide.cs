@@ -475,7 +475,7 @@ internal static class AmbushAudio
             {
                 // Each sample is read as little-endian signed 16-bit and scaled to the range [-1,
                 // 1). For example, 0x8000 becomes -1 and 0x4000 becomes 0.5.
-                samples[i] = (short)(bytes[i * 2] | bytes[(i * 2) + 1] << 8) / 32768f;
+                samples[i] = (short)(bytes[i * 2] | bytes[i * 2 + 1] << 8) / 32768f;
             }
 
             // The length argument counts frames, not samples, so interleaved stereo is divided by
