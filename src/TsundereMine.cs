@@ -393,10 +393,10 @@ internal static class TsundereMine
             System.Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
             foreach (var hit in hits)
             {
-                var hit2 = hit.collider;
-                if (hit2.GetComponentInParent<GrabbableObject>()
-                    || hit2.GetComponentInParent<PlayerControllerB>()
-                    || hit2.GetComponentInParent<EnemyAI>())
+                var collider = hit.collider;
+                if (collider.GetComponentInParent<GrabbableObject>()
+                    || collider.GetComponentInParent<PlayerControllerB>()
+                    || collider.GetComponentInParent<EnemyAI>())
                 {
                     continue;
                 }
