@@ -458,14 +458,14 @@ internal static class TsundereMine
             return;
         GameObject source = new("Mine.PickupResponse");
         source.transform.position = from;
-        AudioSource player = source.AddComponent<AudioSource>();
-        player.spatialBlend = 1f;
-        player.minDistance = 1f;
-        player.maxDistance = 18f;
-        player.rolloffMode = AudioRolloffMode.Linear;
-        player.dopplerLevel = 0f;
-        player.clip = audio;
-        player.Play();
+        AudioSource voice = source.AddComponent<AudioSource>();
+        voice.spatialBlend = 1f;
+        voice.minDistance = 1f;
+        voice.maxDistance = 18f;
+        voice.rolloffMode = AudioRolloffMode.Linear;
+        voice.dopplerLevel = 0f;
+        voice.clip = audio;
+        voice.Play();
         // The temporary sound object is destroyed 0.2 s after the clip ends.
         UnityEngine.Object.Destroy(source, audio.length + 0.2f);
     }
