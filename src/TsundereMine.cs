@@ -345,15 +345,15 @@ internal static class TsundereMine
             // same point in the hop.
             double delayed = Now + 0.05;
             Begin(id, from, target, delayed, selected);
-            using FastBufferWriter allowed = new(1 + 8 + 12 + 12 + 8 + 1, Allocator.Temp);
+            using FastBufferWriter broadcast = new(1 + 8 + 12 + 12 + 8 + 1, Allocator.Temp);
             byte type = 2;
-            allowed.WriteValueSafe(ref type);
-            allowed.WriteValueSafe(ref id);
-            allowed.WriteValueSafe(ref from);
-            allowed.WriteValueSafe(ref target);
-            allowed.WriteValueSafe(ref delayed);
-            allowed.WriteByte((byte)selected);
-            manager.CustomMessagingManager.SendNamedMessageToAll(Channel, allowed);
+            broadcast.WriteValueSafe(ref type);
+            broadcast.WriteValueSafe(ref id);
+            broadcast.WriteValueSafe(ref from);
+            broadcast.WriteValueSafe(ref target);
+            broadcast.WriteValueSafe(ref delayed);
+            broadcast.WriteByte((byte)selected);
+            manager.CustomMessagingManager.SendNamedMessageToAll(Channel, broadcast);
         }
         if (sender == manager.LocalClientId)
             Answer(id, request, allow);
