@@ -189,7 +189,7 @@ namespace LorsaLio {
             gas.name = "LandMineBloomGas";
             gas.transform.localScale *= scale;
             gas.AddComponent<BloomGasTint>();
-            foreach (AudioSource source2 in gas.GetComponentsInChildren<AudioSource>(true)) source2.spatialize = false;
+            foreach (AudioSource sound in gas.GetComponentsInChildren<AudioSource>(true)) sound.spatialize = false;
             // The gas object is removed after the configured duration.
             UnityEngine.Object.Destroy(gas, duration);
             if (source.puff == null || gain <= 0) return;
