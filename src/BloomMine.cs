@@ -414,11 +414,11 @@ namespace LorsaLio {
         /// the approach.
         /// </summary>
         internal static double GiantDescent(double age, double recall, double interval, double returnLook, double approach) {
-            double descent = RingBegins(recall);
-            double startup = LookUpBegins(recall, interval, returnLook);
-            return age < startup
-                ? 0.35 * Smooth((age - descent) / (startup - descent))
-                : 0.35 + 0.65 * Smooth((age - startup) / approach);
+            double ringStart = RingBegins(recall);
+            double lookUpStart = LookUpBegins(recall, interval, returnLook);
+            return age < lookUpStart
+                ? 0.35 * Smooth((age - ringStart) / (lookUpStart - ringStart))
+                : 0.35 + 0.65 * Smooth((age - lookUpStart) / approach);
         }
 
         /// <summary>
