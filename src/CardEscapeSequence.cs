@@ -185,10 +185,10 @@ namespace LorsaLio
                 // The inert blast cloud is a separate disabled child whose larger axis-aligned bounds
                 // dominate the active core/ring renderers. A proximity bomb must fit the armed silhouette.
                 if (active != null && active.explosionParticle != null && filter.transform.IsChildOf(active.explosionParticle.transform)) continue;
-                bool active_object = true;
+                bool branchActive = true;
                 for (Transform t = filter.transform; t != root && t != null; t = t.parent)
-                    if (!t.gameObject.activeSelf) { active_object = false; break; }
-                if (!active_object) continue;
+                    if (!t.gameObject.activeSelf) { branchActive = false; break; }
+                if (!branchActive) continue;
                 var bounds = filter.sharedMesh.bounds;
                 for (int i = 0; i < 8; i++)
                 {
