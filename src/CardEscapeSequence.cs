@@ -132,7 +132,7 @@ namespace LorsaLio
             Vector3 perp = Vector3.Cross(Vector3.up, toward);
             // Ring offsets are measured in the frame facing the offer: "vertical" runs along
             // toward and "lateral" runs along perp.
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < CardEscapePlan.Count; i++)
             {
                 CardEscapePlan.Offset(i, Plugin.CardEscapeRadius.Value, out double lateral, out double vertical);
                 Vector3 d = perp * (float)lateral + toward * (float)vertical; RaycastHit hit;
