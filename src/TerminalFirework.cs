@@ -133,14 +133,14 @@ internal static class TerminalFirework
     private static void ReportLocalUser()
     {
         var local = GameNetworkManager.Instance?.localPlayerController;
-        var using1 = local != null && local.IsOwner && local.isPlayerControlled && !local.isPlayerDead && local.inTerminalMenu;
+        var inUse = local != null && local.IsOwner && local.isPlayerControlled && !local.isPlayerDead && local.inTerminalMenu;
         // A change is reported at once; an ongoing "in use" is re-sent at most once a second,
         // which keeps the 4-second window fresh. "Not in use" is sent only once.
-        if (using1 == reportedUsing && (!using1 || Tp2Mine.Now < nextReport)) return;
-        reportedUsing = using1;
+        if (inUse == reportedUsing && (!inUse || Tp2Mine.Now < nextReport)) return;
+        reportedUsing = inUse;
         nextReport = Tp2Mine.Now + 1.0;
-        if (manager.IsServer) SetUser(manager.LocalClientId, using1);
-        else using (var writer = new FastBufferWriter(2, Allocator.Temp)) { byte type = 1; writer.WriteValueSafe(in type); writer.WriteValueSafe(in using1); manager.CustomMessagingManager.SendNamedMessage(Channel, NetworkManager.ServerClientId, writer); }
+        if (manager.IsServer) SetUser(manager.LocalClientId, inUse);
+        else using (var writer = new FastBufferWriter(2, Allocator.Temp)) { byte type = 1; writer.WriteValueSafe(in type); writer.WriteValueSafe(in inUse); manager.CustomMessagingManager.SendNamedMessage(Channel, NetworkManager.ServerClientId, writer); }
     }
 
     /// <summary>
@@ -219,11 +219,11 @@ internal static class TerminalFirework
             yield return null;
         }
 
-        var mine2 = obj.GetComponent<CustomMine>();
+        var mine = obj.GetComponent<CustomMine>();
         var ride = player.gameObject.AddComponent<AbductionRide>();
         ride.Firework = true;
         ride.FireworkLeaveBody = leaveBody;
-        ride.Initialize(mine2, id, player, points[0], points, start, 0.8f, speed, 0.8f, 0.2f, false);
+        ride.Initialize(mine, id, player, points[0], points, start, 0.8f, speed, 0.8f, 0.2f, false);
     }
 
     /// <summary>
