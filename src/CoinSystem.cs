@@ -271,17 +271,17 @@ internal static class CoinSystem
                 if (i == s.Count) { s.Visual[i].SetActive(after < s.FinalTime); s.Visual[i].transform.position = after < s.HitTimes[i - 1] ? Coin(s, i - 1, Now) : s.Hits[i - 1]; continue; }
                 // Stages: 1 means waiting to launch, 2 means flying to the hit, and 3 means the
                 // 0.1 s pause, then a 0.025 s drop to the floor, then hidden. 0 means done.
-                double dropEnd = s.HitTimes[i], visible = after < stop ? 1 : after < dropEnd ? 2 : after < dropEnd + .1 + .025 + .65 ? 3 : 0;
+                double hitTime = s.HitTimes[i], stage = after < stop ? 1 : after < hitTime ? 2 : after < hitTime + .1 + .025 + .65 ? 3 : 0;
                 var visual = s.Visual[i];
-                if (visible == 1) { visual.SetActive(true); visual.transform.position = i == 0 ? s.Attacker : after >= s.HitTimes[i - 1] ? s.Hits[i - 1] : Coin(s, i - 1, Now); }
-                else if (visible == 2) { visual.SetActive(true); var from = i == 0 ? s.Attacker : s.Hits[i - 1]; float t = Mathf.Clamp01((float)((after - stop) / Math.Max(.0001, dropEnd - stop))); visual.transform.position = Vector3.Lerp(from, s.Hits[i], t); }
+                if (stage == 1) { visual.SetActive(true); visual.transform.position = i == 0 ? s.Attacker : after >= s.HitTimes[i - 1] ? s.Hits[i - 1] : Coin(s, i - 1, Now); }
+                else if (stage == 2) { visual.SetActive(true); var from = i == 0 ? s.Attacker : s.Hits[i - 1]; float t = Mathf.Clamp01((float)((after - stop) / Math.Max(.0001, hitTime - stop))); visual.transform.position = Vector3.Lerp(from, s.Hits[i], t); }
                 else
                 {
-                    float t = Mathf.Clamp01((float)((after - dropEnd - .1) / .025));
-                    visual.SetActive(after < dropEnd + .1 + .025 + .65);
+                    float t = Mathf.Clamp01((float)((after - hitTime - .1) / .025));
+                    visual.SetActive(after < hitTime + .1 + .025 + .65);
                     var from = s.Hits[i]; var to = s.Floors[i];
-                    if (after >= dropEnd + .1 && !s.Dropped[i]) { s.Dropped[i] = true; CoinEffects.Beam(from, to, .16f, .035f); }
-                    visual.transform.position = Vector3.Lerp(from, to, t); visual.SetActive(after < dropEnd + .1 + .025);
+                    if (after >= hitTime + .1 && !s.Dropped[i]) { s.Dropped[i] = true; CoinEffects.Beam(from, to, .16f, .035f); }
+                    visual.transform.position = Vector3.Lerp(from, to, t); visual.SetActive(after < hitTime + .1 + .025);
                 }
             }
         }
