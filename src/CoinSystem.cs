@@ -312,7 +312,7 @@ internal static class CoinSystem
             s.HitTimes[coin] = impact; s.Hits[coin] = Coin(s, coin, s.Shot + impact);
             // The floor point is kept at least 0.1 m below the hit, so the drop always goes
             // downward.
-            var hit = s.Hits[coin]; s.Floors[coin] = GroundBelow(hit); s.Floors[coin].y = Mathf.Min(s.Floors[coin].y, s.Hits[coin].y - .1f);
+            s.Floors[coin] = GroundBelow(s.Hits[coin]); s.Floors[coin].y = Mathf.Min(s.Floors[coin].y, s.Hits[coin].y - .1f);
         }
         // The field order must match the kind-5 reader: 8+8+12+4 = 32 bytes, then 40 bytes per
         // coin.
