@@ -106,7 +106,7 @@ internal static class MineDiagnostics
         if (manager == null || manager.IsServer) return;
         using FastBufferWriter writer = new FastBufferWriter(4096, Allocator.Temp);
         writer.WriteValueSafe(message, false);
-        manager.CustomMessagingManager.SendNamedMessage(Channel, 0UL, writer);
+        manager.CustomMessagingManager.SendNamedMessage(Channel, NetworkManager.ServerClientId, writer);
     }
 
     private static void Receive(ulong sender, FastBufferReader reader)

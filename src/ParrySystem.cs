@@ -83,7 +83,7 @@ static class ParrySystem
             // Payload is 1 byte kind + 1 byte bool + 4 byte int = 6 bytes, matching the writer
             // size and the 5 bytes the host checks after the kind.
             byte kind=0; writer.WriteValueSafe(in kind); writer.WriteValueSafe(in held); writer.WriteValueSafe(in TestMode);
-            manager.CustomMessagingManager.SendNamedMessage(Channel,0,writer,NetworkDelivery.ReliableSequenced);
+            manager.CustomMessagingManager.SendNamedMessage(Channel,NetworkManager.ServerClientId,writer,NetworkDelivery.ReliableSequenced);
         }
     }
     static void State(ulong sender, bool held, int forced)
