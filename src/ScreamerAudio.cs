@@ -39,14 +39,14 @@ namespace LorsaLio
             // peer ignores the call.
             if (clip == null || local == null || local.actualClientId != target || local.isPlayerDead) return;
 
-            GameObject gameObject = new("LandmineScreamerAudio");
-            AudioSource source = gameObject.AddComponent<AudioSource>();
+            GameObject holder = new("LandmineScreamerAudio");
+            AudioSource source = holder.AddComponent<AudioSource>();
             // spatialBlend 0 makes the sound 2D, so it is equally loud regardless of camera
             // position.
             source.spatialBlend = 0f; source.playOnAwake = false; source.volume = 1f;
             source.PlayOneShot(clip, Plugin.ScreamerVolume.Value);
             // The object outlives the clip by 0.2 s so the tail is not cut before cleanup.
-            UnityEngine.Object.Destroy(gameObject, clip.length + 0.2f);
+            UnityEngine.Object.Destroy(holder, clip.length + 0.2f);
         }
     }
 }
