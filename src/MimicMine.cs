@@ -320,10 +320,10 @@ internal sealed class MimicMine : MonoBehaviour
         if (kind == 2)
         {
             reader.ReadValueSafe(out int value);
-            reader.ReadValueSafe(out byte value_kind);
+            reader.ReadValueSafe(out byte index);
             // Only indices 0 and 1 map to a disguise item, so other values are ignored.
-            if (value_kind > 1) return;
-            ThrowRunner.Instance.StartCoroutine(WaitForValue(id, value, value_kind));
+            if (index > 1) return;
+            ThrowRunner.Instance.StartCoroutine(WaitForValue(id, value, index));
         }
     }
 
