@@ -99,7 +99,7 @@ namespace LorsaLio
             // after every check has passed.
             if (!mine.IsServer || mine.Tp2Triggered) return;
             EnsureRegistered();
-            PlayerControllerB held = ((GrabbableObject)mine).playerHeldBy;
+            PlayerControllerB held = mine.playerHeldBy;
             PlayerControllerB player = Player(held != null ? held.actualClientId : mine.TpTarget);
             // Clips holds exactly four entries only after Load finished. An aborted load leaves
             // fewer, and the mine refuses to start.
