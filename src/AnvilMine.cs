@@ -21,7 +21,7 @@ namespace LorsaLio
         private static NetworkManager manager;
         private static AudioClip clip;
 
-        private static Item RegisterItem()
+        private static Item CashRegisterItem()
         {
             StartOfRound round = StartOfRound.Instance;
             if (round == null || round.allItemsList == null) return null;
@@ -72,7 +72,7 @@ namespace LorsaLio
             mine.AnvilTriggered = true;
             EnsureRegistered();
             PlayerControllerB target = MineActivator.Resolve(mine);
-            if (target == null || RegisterItem() == null) { Plugin.Log.LogError("[Anvil] Missing target or CashRegisterItem"); return; }
+            if (target == null || CashRegisterItem() == null) { Plugin.Log.LogError("[Anvil] Missing target or CashRegisterItem"); return; }
             // If the max is below the min, the range collapses to the min.
             float delay = Random.Range(Plugin.AnvilDelayMin.Value, Mathf.Max(Plugin.AnvilDelayMin.Value, Plugin.AnvilDelayMax.Value));
             Plugin.Log.LogInfo($"[Anvil] Marked player={target.actualClientId}, delay={delay:F2}s");
@@ -93,7 +93,7 @@ namespace LorsaLio
         {
             // Card punishment skips the mine flag and uses a fixed 0.5 s delay.
             EnsureRegistered(); if (manager == null || !manager.IsServer || target == null || target.isPlayerDead) return;
-            if (RegisterItem() == null) { Plugin.Log.LogError("[Cards] Cash register unavailable for Anvil punishment."); return; }
+            if (CashRegisterItem() == null) { Plugin.Log.LogError("[Cards] Cash register unavailable for Anvil punishment."); return; }
             ThrowRunner.Instance.StartCoroutine(Strike(target.actualClientId, target.transform.position, 0.5f));
         }
 
@@ -137,7 +137,7 @@ namespace LorsaLio
             SendAll(enemyTarget ? (byte)4 : (byte)1, id, last, 0, 0, 0);
             if (Plugin.AnvilLeaveLoot.Value)
             {
-                Item item = RegisterItem();
+                Item item = CashRegisterItem();
                 GameObject obj = UnityEngine.Object.Instantiate(item.spawnPrefab, last + Vector3.up * 0.2f, Quaternion.Euler(item.restingRotation), RoundManager.Instance.spawnedScrapContainer);
                 GrabbableObject scrap = obj.GetComponent<GrabbableObject>(); NetworkObject network = obj.GetComponent<NetworkObject>();
                 int value = Random.Range(Plugin.AnvilValueMin.Value, Mathf.Max(Plugin.AnvilValueMin.Value, Plugin.AnvilValueMax.Value) + 1);
@@ -163,7 +163,7 @@ namespace LorsaLio
 
         private static IEnumerator Fall(ulong id, Vector3 fallback, float height, float duration, bool enemyTarget = false)
         {
-            Item item = RegisterItem(); if (item == null) yield break;
+            Item item = CashRegisterItem(); if (item == null) yield break;
             GameObject root = new GameObject("AnvilFallingRegister"); root.transform.rotation = Quaternion.Euler(item.restingRotation);
             root.transform.localScale = item.spawnPrefab.transform.localScale;
             MimicMine.CopyRenderer(item.spawnPrefab.transform, root);
