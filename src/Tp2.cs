@@ -88,10 +88,10 @@ namespace LorsaLio {
           // The local health change is mirrored to the server through the RPC so other clients see
           // the heal too.
           HUDManager.Instance.UpdateHealthUI(100,false); player.HealServerRpc();
-          AudioReverbPresets s=UnityEngine.Object.FindObjectOfType<AudioReverbPresets>();
+          AudioReverbPresets presets=UnityEngine.Object.FindObjectOfType<AudioReverbPresets>();
           // Preset index 3 is applied on arrival at the ship; the length check keeps a shorter
           // preset list from throwing.
-          if(s!=null&&s.audioPresets.Length>3)s.audioPresets[3].ChangeAudioReverbForPlayer(player);
+          if(presets!=null&&presets.audioPresets.Length>3)presets.audioPresets[3].ChangeAudioReverbForPlayer(player);
         }
         Tp2Mine.Sound("melody",player.transform.position+Vector3.up,player.transform,Plugin.Tp2MelodyGain.Value,t-arrival,false);
         Glow(destination+Vector3.up*height);
