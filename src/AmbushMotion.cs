@@ -8,7 +8,7 @@ namespace LorsaLio
         /// Visible from launch until the dive ends, except during the 600-unit hold phase (4.31 to
         /// 6.81 s), when the wisp is off screen.
         /// </summary>
-        internal static bool Visible(double time) { return time >= 0d && time < 12.836598639 && (time < 4.311496599 || time >= 6.811496599); }
+        internal static bool Visible(double time) { return time >= 0d && time < AmbushTiming.Impact && (time < AmbushTiming.Hide || time >= AmbushTiming.Reappear); }
         /// <summary>
         /// Times are in seconds from launch. Before the orbit the point stays relative to the
         /// launch point; from then on it comes from the path, which is centred on its own origin.
@@ -16,25 +16,25 @@ namespace LorsaLio
         internal static AmbushTrajectory.Point Sample(AmbushTrajectory path, AmbushTrajectory.Point launch, double time)
         {
             AmbushTrajectory.Point point = launch;
-            if (time < 2.654875283)
+            if (time < AmbushTiming.Away)
             {
                 // One full sine bob of 1.5 units over the first 2.65 s; negative times are clamped
                 // to the start.
-                double t = Math.Max(0d, time) / 2.654875283;
+                double t = Math.Max(0d, time) / AmbushTiming.Away;
                 point.Y += Math.Sin(t * Math.PI * 2d) * 1.5;
                 point.Scale = 1.8181818181818181;
                 return point;
             }
-            if (time < 4.311496599)
+            if (time < AmbushTiming.Hide)
             {
-                double t = (time - 2.654875283) / 1.6566213159999998;
+                double t = (time - AmbushTiming.Away) / (AmbushTiming.Hide - AmbushTiming.Away);
                 // Quadratic rise: t runs 0 to 1 over 1.66 s, so the height ends at 600 units,
                 // which matches the hold phase.
                 point.Y += t * t * 600d;
                 point.Scale = 1.8181818181818181;
                 return point;
             }
-            if (time < 6.811496599)
+            if (time < AmbushTiming.Reappear)
             {
                 point.Y += 600d;
                 point.Scale = 1.8181818181818181;
@@ -42,11 +42,11 @@ namespace LorsaLio
             }
             // Path progress 0 to 0.62 over 2.82 s, then 0.62 to 0.8 over 2.5 s. These are the same
             // boundaries Sample uses for orbit and turn.
-            if (time < 9.634331066) return path.Sample(0.62 * (time - 6.811496599) / 2.822834467);
-            if (time < 12.134331066) return path.Sample(0.62 + 0.18 * (time - 9.634331066) / 2.5);
-            if (time < 12.486598639) return path.Sample(0.8 + 0.004 * (time - 12.134331066) / 0.35226757300000067);
+            if (time < AmbushTiming.Turn) return path.Sample(0.62 * (time - AmbushTiming.Reappear) / (AmbushTiming.Turn - AmbushTiming.Reappear));
+            if (time < AmbushTiming.CurveEnd) return path.Sample(0.62 + 0.18 * (time - AmbushTiming.Turn) / 2.5);
+            if (time < AmbushTiming.Dive) return path.Sample(0.8 + 0.004 * (time - AmbushTiming.CurveEnd) / (AmbushTiming.Dive - AmbushTiming.CurveEnd));
             // Final 0.35 s covers the dive to 1.0, clamped so later times stay at the target.
-            return path.Sample(0.804 + 0.196 * Math.Min(1d, Math.Max(0d, (time - 12.486598639) / 0.34999999999999964)));
+            return path.Sample(0.804 + 0.196 * Math.Min(1d, Math.Max(0d, (time - AmbushTiming.Dive) / (AmbushTiming.Impact - AmbushTiming.Dive))));
         }
     }
 }
