@@ -9,7 +9,7 @@ namespace LorsaLio { internal static class ThrowNetwork { private const string C
  /// Runs every frame: drops the handler when networking stops and re-registers when a new
  /// NetworkManager appears, so a stale manager never keeps the channel.
  /// </summary>
- internal static void EnsureRegistered(){NetworkManager current=NetworkManager.Singleton;if(current==null||!current.IsListening){if(manager!=null)Unregister();return;} if(manager!=current){Unregister();manager=current;manager.CustomMessagingManager.RegisterNamedMessageHandler(Channel,(CustomMessagingManager.HandleNamedMessageDelegate)Handle);}
+ internal static void EnsureRegistered(){NetworkManager current=NetworkManager.Singleton;if(current==null||!current.IsListening){if(manager!=null)Unregister();return;} if(manager!=current){Unregister();manager=current;manager.CustomMessagingManager.RegisterNamedMessageHandler(Channel,Handle);}
  // Host side: pending requests older than their 3 second window are cancelled so a mine never
  // stays stuck waiting for launch. Local aiming and throwing only proceed while the player can act
  // freely with a spawned custom mine in hand; variant 7 and negative variants are excluded.
