@@ -174,7 +174,7 @@ internal static class CoinSystem
         if (!charging) return;
         if (!mouse.forwardButton.isPressed && !mouse.forwardButton.wasReleasedThisFrame) { charging = false; if (manager.IsServer) charges.Remove(p.actualClientId); else Client(2, 0, Vector3.zero); return; }
         // The charge bar fills over 2.2 s. For example, 1.1 s held shows 0.5.
-        var gap = Now - localCharge; CheatHud.Charge = Mathf.Clamp01((float)(gap / 2.2)); CheatHud.Coin = "COIN CHARGE: " + CoinPlan.Count(gap) + " / 4\nRelease Mouse5 to toss";
+        var gap = Now - localCharge; CheatHud.Charge = Mathf.Clamp01((float)(gap / CoinPlan.ChargeSeconds)); CheatHud.Coin = "COIN CHARGE: " + CoinPlan.Count(gap) + " / 4\nRelease Mouse5 to toss";
         if (mouse.forwardButton.wasReleasedThisFrame)
         {
             charging = false; CheatHud.Charge = -1;

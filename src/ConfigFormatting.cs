@@ -62,28 +62,28 @@ namespace LorsaLio
                 int bodyEnd = i + 1 < templateHeaders.Count ? templateHeaders[i + 1].Index : template.Length;
                 string body = template.Substring(bodyStart, bodyEnd - bodyStart);
 
-                Dictionary<string, string> saved_values;
-                entries.TryGetValue(name, out saved_values);
+                Dictionary<string, string> savedValues;
+                entries.TryGetValue(name, out savedValues);
                 // Only entries the template lists are rewritten, and text between them comes from
                 // the template, so saved comments and descriptions are replaced by the template's.
                 body = Entries.Replace(body, entry =>
                 {
                     string key = entry.Groups[1].Value.Trim();
                     string value;
-                    if (saved_values == null || !saved_values.TryGetValue(key, out value)) return entry.Value;
+                    if (savedValues == null || !savedValues.TryGetValue(key, out value)) return entry.Value;
                     // Each used key is removed so that what remains afterwards is only the saved
                     // entries the template does not list.
-                    saved_values.Remove(key);
+                    savedValues.Remove(key);
                     return key + " = " + value;
                 });
 
                 // Every section ends with exactly one blank line; trailing whitespace of the
                 // template body is dropped first.
                 result.Append('[').Append(name).Append(']').Append(body.TrimEnd()).Append("\n\n");
-                if (retainExtraSettings && saved_values != null)
-                    foreach (KeyValuePair<string, string> entry in saved_values)
+                if (retainExtraSettings && savedValues != null)
+                    foreach (KeyValuePair<string, string> entry in savedValues)
                         result.Append(entry.Key).Append(" = ").Append(entry.Value).Append('\n');
-                if (retainExtraSettings && saved_values != null && saved_values.Count > 0) result.Append('\n');
+                if (retainExtraSettings && savedValues != null && savedValues.Count > 0) result.Append('\n');
                 // Sections the template lists are removed here so the loop below appends only
                 // sections unknown to the template.
                 savedSections.Remove(name);
